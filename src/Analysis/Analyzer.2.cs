@@ -60,12 +60,12 @@ public sealed class Analyzer
         // Packets without a protocol name are grouped under "Övrigt".
         var proto = p.Protocol.Length > 0 ? p.Protocol : "Övrigt";
         ByProtocol.TryGetValue(proto, out var pp);
-        ByProtocol[proto] = (pp.Count + 1, pp.Bytes + p.OriginalLength);
+        ByProtocol[proto] = (pp.Packets + 1, pp.Bytes + p.OriginalLength);
 
         if (p.SrcIp is { } s)
         {
             BySender.TryGetValue(s, out var sv);
-            BySender[s] = (sv.Count + 1, sv.Bytes + p.OriginalLength);
+            BySender[s] = (sv.Packets + 1, sv.Bytes + p.OriginalLength);
         }
 
         AddConversation(p);
@@ -352,8 +352,8 @@ public sealed class Analyzer
     public List<long> PacketsPerSecond { get; } = new();
     public List<long> BytesPerSecond { get; } = new();
 
-    public Dictionary<string, (long Count, long Bytes)> ByProtocol { get; } = new(StringComparer.OrdinalIgnoreCase);
-    public Dictionary<IPAddress, (long Count, long Bytes)> BySender { get; } = new();
+    public Dictionary<string, (long Packets, long Bytes)> ByProtocol { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<IPAddress, (long Packets, long Bytes)> BySender { get; } = new();
     public Dictionary<(string Proto, IPAddress A, int PortA, IPAddress B, int PortB), Conversation> Conversations { get; } = new();
     public List<DnsLookup> DnsLog { get; } = new();
     private readonly Dictionary<(int Id, string Name, string Recipient), DnsLookup> _pendingDns = new();

@@ -195,7 +195,7 @@ public static class DisplayFilter
         ByName.TryGetValue(protocolColumn.Trim(), out var f) && f.Kind == Kind.Protocol ? f.Name : null;
 
     /// <summary>Förslag till fältnamn eller nyckelord som börjar med <paramref name="prefix"/> (för urvalsrutan).</summary>
-    public static IEnumerable<(string Insert, string Help)> Suggestions(string prefix)
+    public static IEnumerable<(string field, string help)> Suggestions(string prefix)
     {
         // Fields come before keywords, and only canonical field names are suggested, never
         // aliases.

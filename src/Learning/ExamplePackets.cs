@@ -297,7 +297,7 @@ public static class ExamplePackets
     private static readonly IPAddress Router = IPAddress.Parse("192.168.1.1");
     private static readonly IPAddress Web = IPAddress.Parse("93.184.215.14");
 
-    public static readonly (string, string)[] All =
+    public static readonly (string Id, string Title)[] All =
     [
         ("dns", "DNS – fråga och svar"),
         ("http", "TCP och HTTP – uppkoppling, sida, nedkoppling"),

@@ -1,0 +1,20 @@
+using System.Windows;
+using NetLens.Capture;
+
+namespace NetLens;
+
+public partial class App : Application
+{
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        // The elevated capture helper (started by CaptureSession) runs without a window.
+        if (e.Args.Length > 0 && e.Args[0] == "--capture")
+        {
+            Shutdown(CaptureHelper.Run(e.Args));
+            return;
+        }
+        base.OnStartup(e);
+        MainWindow = new MainWindow();
+        MainWindow.Show();
+    }
+}
