@@ -1,5 +1,8 @@
+using System.Net.Http.Json;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using NetLens.Services;
 using NetLens.Views;
 
 namespace NetLens;
@@ -33,6 +36,7 @@ public partial class MainWindow : Window
         Title = AppInfo.Name;
         Nav.ItemsSource = _pages;
         Nav.SelectedIndex = 0;
+        Loaded += async (_, _) => { if (AppSettings.Current.CheckForUpdates) await CheckForUpdateAsync(false); };
     }
 
     /// <summary>Shows a page by its name ("Start", "Packets", "Learn" …) from anywhere in the program.</summary>
@@ -47,5 +51,46 @@ public partial class MainWindow : Window
     {
         // Swapping the kept page in fires its Loaded and IsVisibleChanged, which the pages refresh on.
         if (Nav.SelectedItem is Page p) PageHost.Content = p.View;
+    }
+
+    /// <summary>
+    /// Reads the update feed (AppSettings.UpdateUrl) and offers a newer version. A check at start-up
+    /// (manual false) says nothing unless there is a newer version that the user hasn't skipped.
+    /// Returns the status line that Settings shows.
+    /// </summary>
+    public async Task<string> CheckForUpdateAsync(bool manual)
+    {
+        var settings = AppSettings.Current;
+        if (string.IsNullOrWhiteSpace(settings.UpdateUrl)) return "Ingen adress för uppdateringar är inställd.";
+        UpdateInfo? info;
+        try
+        {
+            info = await Http.Client.GetFromJsonAsync<UpdateInfo>(settings.UpdateUrl, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+        }
+        catch (Exception ex)
+        {
+            return "Det gick inte att leta efter uppdateringar: " + ex.Message;
+        }
+        if (info is null || !System.Version.TryParse(info.Version, out var latest))
+            return "Svaret från uppdateringsservern gick inte att läsa.";
+        if (latest <= System.Version.Parse(AppInfo.Version)) return $"Du har den senaste versionen ({AppInfo.Version}).";
+
+        string status = $"Version {info.Version} finns (du har {AppInfo.Version}).";
+        if (!manual && info.Version == settings.SkippedVersion) return status;
+
+        string text = $"{AppInfo.Name} {info.Version} finns att hämta. Du har version {AppInfo.Version}."
+            + (info.Notes.Length > 0 ? "\n\n" + info.Notes : "")
+            + "\n\nJa: hämta nu.\nNej: hoppa över den här versionen.\nAvbryt: påminn mig senare.";
+        switch (MessageBox.Show(this, text, "Ny version", MessageBoxButton.YesNoCancel, MessageBoxImage.Information))
+        {
+            case MessageBoxResult.Yes:
+                Native.Open(info.DownloadUrl.Length > 0 ? info.DownloadUrl : info.PageUrl);
+                break;
+            case MessageBoxResult.No:
+                settings.SkippedVersion = info.Version;
+                settings.Save();
+                break;
+        }
+        return status;
     }
 }
