@@ -417,6 +417,30 @@ public partial class StreamWindow : Window
         return sb.ToString();
     }
 
+    /// <summary>
+    /// Hex-rader med 16 byte per rad: adressen räknad från <paramref name="offset"/>, byten i hex och
+    /// samma byte som tecken (punkt för det som inte går att skriva ut). Slutar med radbrytning.
+    /// </summary>
+    private static string HexBlock(ReadOnlySpan<byte> data, int offset)
+    {
+        var sb = new StringBuilder();
+        for (int line = 0; line < data.Length; line += 16)
+        {
+            ReadOnlySpan<byte> row = data.Slice(line, Math.Min(16, data.Length - line));
+            sb.Append((offset + line).ToString("X8")).Append("  ");
+            for (int i = 0; i < 16; i++)
+            {
+                // An extra space after the eighth byte; a short last line is padded so the text lines up.
+                sb.Append(i < row.Length ? row[i].ToString("X2") + " " : "   ");
+                if (i == 7) sb.Append(' ');
+            }
+            sb.Append(' ');
+            foreach (byte b in row) sb.Append(b is >= 0x20 and < 0x7F ? (char)b : '.');
+            sb.Append('\n');
+        }
+        return sb.ToString();
+    }
+
     private void Filter_Click(object sender, RoutedEventArgs e)
     {
         MainWindow.GoTo("Packets");
