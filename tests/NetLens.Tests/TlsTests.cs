@@ -1,0 +1,40 @@
+using System.Text;
+using NetLens.Analysis;
+using NetLens.Analysis.Tls;
+using NetLens.Files;
+
+namespace NetLens.Tests;
+
+/// <summary>The TLS sessions captured on the loopback interface (Data/README.md).</summary>
+public class TlsTests
+{
+    private static AssembledStream Captured(string file)
+    {
+        var packets = TestPackets.Decode(CaptureFile.Read(Path.Combine(AppContext.BaseDirectory, "Data", file)));
+        return StreamAssembler.Assemble(packets.Last(), packets)!;
+    }
+
+    [Theory]
+    [InlineData("tls13.pcap", "TLS 1.3")]
+    [InlineData("tls12.pcap", "TLS 1.2")]
+    public void ACapturedSessionDecryptsWithItsKeyLogToTheHttpText(string file, string version)
+    {
+        Environment.SetEnvironmentVariable("SSLKEYLOGFILE", Path.Combine(AppContext.BaseDirectory, "Data", "keylog.txt"));
+        var result = TlsDecryptor.Decrypt(Captured(file), KeyLog.Load());
+
+        Assert.Equal(TlsStatus.Decrypted, result.Status);
+        Assert.Equal(version, result.Version);
+        Assert.Equal("localhost", result.ServerName);
+        Assert.Equal(0, result.FailedRecords);
+        string Text(bool fromClient) => string.Concat(result.Plain.Where(c => c.FromClient == fromClient).Select(c => Encoding.UTF8.GetString(c.Data)));
+        Assert.StartsWith("GET /hej.txt HTTP/1.1\r\nHost: localhost\r\n\r\n", Text(true));
+        Assert.StartsWith("HTTP/1.1 200 OK\r\n", Text(false));
+        Assert.EndsWith("\r\n\r\nHej från NetLens!\n", Text(false));
+    }
+
+    [Fact]
+    public void WithoutTheKeysTheStatusIsNoKeys()
+    {
+        Assert.Equal(TlsStatus.NoKeys, TlsDecryptor.Decrypt(Captured("tls13.pcap"), new KeyLog()).Status);
+    }
+}
