@@ -14,6 +14,8 @@ public partial class App : Application
             return;
         }
         base.OnStartup(e);
+        // Only the window process owns a capture, so only it stops the helper on exit.
+        Exit += (_, _) => CaptureController.Instance.StopForExit();
         MainWindow = new MainWindow();
         MainWindow.Show();
     }

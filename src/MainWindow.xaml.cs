@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using NetLens.Capture;
 using NetLens.Views;
 
 namespace NetLens;
@@ -24,15 +25,23 @@ public partial class MainWindow : Window
 
     private readonly List<Page> _pages =
     [
+        new("Warnings", "Varningar", () => new WarningsView()),
         new("About", "Om", () => new AboutView()),
     ];
 
     public MainWindow()
     {
         InitializeComponent();
-        Title = AppInfo.Name;
         Nav.ItemsSource = _pages;
         Nav.SelectedIndex = 0;
+
+        // The capture raises these on the UI thread.
+        var capture = CaptureController.Instance;
+        Title = AppInfo.Name + " – " + capture.SourceText;
+        capture.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CaptureController.SourceText)) Title = AppInfo.Name + " – " + capture.SourceText; };
+        capture.ErrorOccurred += message => MessageBox.Show(this, message, AppInfo.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
+        Page warnings = _pages.Find(p => p.Name == "Warnings")!;
+        capture.Analysis.WarningsChanged += () => warnings.Badge = capture.Analysis.Warnings.Count;
     }
 
     /// <summary>Shows a page by its name ("Start", "Packets", "Learn" …) from anywhere in the program.</summary>
