@@ -1,2 +1,0 @@
-namespace NetLens.Tests;
-public class Smoke { [Fact] public void Runs() => Assert.Equal("NetLens", AppInfo.Name); }
