@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using NetLens.Services;
+using NetLens.Capture;
 using NetLens.Views;
 
 namespace NetLens;
@@ -27,15 +28,31 @@ public partial class MainWindow : Window
 
     private readonly List<Page> _pages =
     [
+        new("Start", "Start", () => new StartView()),
+        new("Packets", "Paket", () => new PacketsView()),
+        new("Conversations", "Samtal", () => new ConversationsView()),
+        new("Statistics", "Statistik", () => new StatisticsView()),
+        new("Programs", "Program", () => new ProgramsView()),
+        new("Devices", "Enheter", () => new DevicesView()),
+        new("Warnings", "Varningar", () => new WarningsView()),
+        new("Learn", "Lär dig", () => new LearnView()),
+        new("Settings", "Inställningar", () => new SettingsView()),
         new("About", "Om", () => new AboutView()),
     ];
 
     public MainWindow()
     {
         InitializeComponent();
-        Title = AppInfo.Name;
         Nav.ItemsSource = _pages;
         Nav.SelectedIndex = 0;
+
+        // The capture raises these on the UI thread.
+        var capture = CaptureController.Instance;
+        Title = AppInfo.Name + " – " + capture.SourceText;
+        capture.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CaptureController.SourceText)) Title = AppInfo.Name + " – " + capture.SourceText; };
+        capture.ErrorOccurred += message => MessageBox.Show(this, message, AppInfo.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
+        Page warnings = _pages.Find(p => p.Name == "Warnings")!;
+        capture.Analysis.WarningsChanged += () => warnings.Badge = capture.Analysis.Warnings.Count;
         Loaded += async (_, _) => { if (AppSettings.Current.CheckForUpdates) await CheckForUpdateAsync(false); };
     }
 
