@@ -1,4 +1,3 @@
-using System.Text;
 using NetLens.Analysis;
 using NetLens.Analysis.Tls;
 using NetLens.Files;
@@ -26,10 +25,10 @@ public class TlsTests
         Assert.Equal(version, result.Version);
         Assert.Equal("localhost", result.ServerName);
         Assert.Equal(0, result.FailedRecords);
-        string Text(bool fromClient) => string.Concat(result.Plain.Where(c => c.FromClient == fromClient).Select(c => Encoding.UTF8.GetString(c.Data)));
-        Assert.StartsWith("GET /hej.txt HTTP/1.1\r\nHost: localhost\r\n\r\n", Text(true));
-        Assert.StartsWith("HTTP/1.1 200 OK\r\n", Text(false));
-        Assert.EndsWith("\r\n\r\nHej från NetLens!\n", Text(false));
+        var messages = HttpMessages.ParseHttp1(result.Plain);
+        Assert.Equal(["GET /hej.txt HTTP/1.1", "HTTP/1.1 200 OK"], messages.Select(m => m.StartLine));
+        Assert.True(messages[0].FromClient);
+        Assert.Equal("Hej från NetLens!\n", messages[1].Body);
     }
 
     [Fact]
