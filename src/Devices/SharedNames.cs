@@ -4,7 +4,7 @@ namespace NetLens.Devices;
 
 /// <summary>
 /// The names the user gave devices, by MAC address, kept in a JSON file that the maker's other
-/// programs (NatVakt, NetTester) read and write too. Another program's write is picked up by a
+/// programs read and write too. Another program's write is picked up by a
 /// file watcher.
 /// </summary>
 public sealed class SharedNames
