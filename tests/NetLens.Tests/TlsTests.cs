@@ -14,15 +14,17 @@ public class TlsTests
     }
 
     [Theory]
-    [InlineData("tls13.pcap", "TLS 1.3")]
-    [InlineData("tls12.pcap", "TLS 1.2")]
-    public void ACapturedSessionDecryptsWithItsKeyLogToTheHttpText(string file, string version)
+    [InlineData("tls13.pcap", "TLS 1.3", "TLS_AES_256_GCM_SHA384")]
+    [InlineData("tls12.pcap", "TLS 1.2", "ECDHE-ECDSA-AES128-GCM-SHA256")]
+    [InlineData("tls13-chacha20.pcap", "TLS 1.3", "TLS_CHACHA20_POLY1305_SHA256")]
+    public void ACapturedSessionDecryptsWithItsKeyLogToTheHttpText(string file, string version, string cipher)
     {
         Environment.SetEnvironmentVariable("SSLKEYLOGFILE", Path.Combine(AppContext.BaseDirectory, "Data", "keylog.txt"));
         var result = TlsDecryptor.Decrypt(Captured(file), KeyLog.Load());
 
         Assert.Equal(TlsStatus.Decrypted, result.Status);
         Assert.Equal(version, result.Version);
+        Assert.Equal(cipher, result.Cipher);
         Assert.Equal("localhost", result.ServerName);
         Assert.Equal(0, result.FailedRecords);
         var messages = HttpMessages.ParseHttp1(result.Plain);
