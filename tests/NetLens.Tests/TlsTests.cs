@@ -1,6 +1,7 @@
 using NetLens.Analysis;
 using NetLens.Analysis.Tls;
 using NetLens.Files;
+using NetLens.Services;
 
 namespace NetLens.Tests;
 
@@ -37,5 +38,18 @@ public class TlsTests
     public void WithoutTheKeysTheStatusIsNoKeys()
     {
         Assert.Equal(TlsStatus.NoKeys, TlsDecryptor.Decrypt(Captured("tls13.pcap"), new KeyLog()).Status);
+    }
+
+    [Fact]
+    public void KeysThatTheLaunchedBrowserLogsAreReadUntilSettingsDeletesThem()
+    {
+        int before = KeyLog.Load().Count;
+        // The file BrowserLauncher hands the browser (--ssl-key-log-file and SSLKEYLOGFILE).
+        File.WriteAllText(KeyLog.DefaultPath, $"CLIENT_RANDOM {new string('a', 64)} {new string('b', 96)}\n");
+        Assert.Equal(before + 1, KeyLog.Load().Count);
+
+        BrowserLauncher.DeleteKeys();
+
+        Assert.Equal(before, KeyLog.Load().Count);
     }
 }
