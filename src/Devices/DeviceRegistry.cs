@@ -111,7 +111,7 @@ public sealed class DeviceRegistry(SharedNames names)
                 sender.Bytes += p.OriginalLength;
                 sender.LastSeen = time;
                 // A packet from the internet carries the router's MAC, so only LAN addresses are the sender's own.
-                if (p.SrcIp is { } ip) { if (IsLan(ip)) AddIp(sender, ip); else if (!ip.Equals(IPAddress.Any)) sender.Routes = true; }
+                if (p.SrcIp is { } ip) { if (IsLan(ip)) AddIp(sender, ip); else if (!ip.Equals(IPAddress.Any) && !ip.Equals(IPAddress.IPv6Any)) sender.Routes = true; }
                 if (p.ArpSenderIp is { } arpIp) AddIp(sender, arpIp);
                 if (p.SsdpServer is { Length: > 0 } server) sender.SsdpServer = server;
             }

@@ -82,6 +82,19 @@ public class DevicesTests
     }
 
     [Fact]
+    public void DeviceCheckingItsNewIpv6AddressIsNoRouter()
+    {
+        // Duplicate address detection: a neighbour solicitation from the unspecified address "::".
+        byte[] frame = [0x33, 0x33, 0xff, 0, 0, 1, 0x30, 0x05, 0x5c, 0x11, 0x22, 0x33, 0x86, 0xdd,
+            0x60, 0, 0, 0, 0, 24, 58, 255, .. new byte[16], .. IPAddress.Parse("ff02::1:ff00:1").GetAddressBytes(),
+            135, 0, 0, 0, 0, 0, 0, 0, .. IPAddress.Parse("fe80::1").GetAddressBytes()];
+
+        var device = Learned([new RawPacket(DateTime.UtcNow, 1, frame, frame.Length)]).Snapshot().Single();
+
+        Assert.False(device.IsRouter);
+    }
+
+    [Fact]
     public void VendorComesFromTheBuiltInList() =>
         Assert.Equal("ASUSTek COMPUTER INC.", OuiDatabase.Lookup(RouterMac));
 
