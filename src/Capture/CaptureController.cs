@@ -215,9 +215,13 @@ public sealed class CaptureController : ObservableObject
         _session?.Stop();
     }
 
-    /// <summary>Stops the helper child process if one is running (called from the app's exit handler).</summary>
+    /// <summary>
+    /// Stops the helper child process if one is running and saves the known devices, which a loaded
+    /// file has no other save for (called from the app's exit handler).
+    /// </summary>
     public void StopForExit()
     {
+        Analysis.SaveKnown();
         // Errors are ignored so the exit handler carries on.
         try { _session?.Stop(); _session?.Dispose(); } catch { }
     }
