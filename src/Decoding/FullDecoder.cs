@@ -536,15 +536,15 @@ public static class FullDecoder
             var fnode = l.Add("Flaggor", Hex(flags, 3) + (fl.Count > 0 ? " (" + string.Join(", ", fl) + ")" : ""), off + 12, 2,
                 "Flaggorna styr anslutningen. En uppkoppling börjar med SYN → SYN, ACK → ACK (trevägshandskakningen) och avslutas med FIN.");
             fnode.Add("SYN – ny anslutning", Bit((flags & 2) != 0), off + 13, 1, "Första paketet i en uppkoppling.")
-                .F("tcp.flaggor.syn");
+                .F("tcp.flaggor.syn == " + Bit((flags & 2) != 0));
             fnode.Add("ACK – kvittens", Bit((flags & 16) != 0), off + 13, 1, "Kvittensnumret gäller.")
-                .F("tcp.flaggor.ack");
+                .F("tcp.flaggor.ack == " + Bit((flags & 16) != 0));
             fnode.Add("PSH – skicka vidare direkt", Bit((flags & 8) != 0), off + 13, 1, "");
             fnode.Add("FIN – avslutar", Bit((flags & 1) != 0), off + 13, 1, "Avsändaren har inget mer att skicka.")
-                .F("tcp.flaggor.fin");
+                .F("tcp.flaggor.fin == " + Bit((flags & 1) != 0));
             fnode.Add("RST – avbryter", Bit((flags & 4) != 0), off + 13, 1,
                     "Anslutningen bryts direkt, t.ex. för att ingen lyssnar på porten eller en brandvägg stoppar den.")
-                .F("tcp.flaggor.rst");
+                .F("tcp.flaggor.rst == " + Bit((flags & 4) != 0));
             fnode.Add("URG – brådskande", Bit((flags & 32) != 0), off + 13, 1, "");
             l.Add("Fönster", U16(off + 14).ToString(), off + 14, 2,
                 "Hur mycket data mottagaren orkar ta emot innan den måste kvittera. Med fönsterskalning (tillval) multipliceras värdet.");
@@ -1075,7 +1075,8 @@ public static class FullDecoder
         {
             // Empty or inverted ranges add no node.
             if (end <= off) return;
-            Layer(name, $"{end - off} byte", off, end - off, explanation);
+            // A data node named from a port ("HTTP", "DNS") is not that protocol's layer, so it gets no filter.
+            Layer(name, $"{end - off} byte", off, end - off, explanation).FilterExpr = null;
         }
     }
 }

@@ -451,7 +451,7 @@ public static class QuickDecoder
             pos++;
             if (pos + len > d.Length) break;
             if (sb.Length > 0) sb.Append('.');
-            sb.Append(Encoding.ASCII.GetString(d.Slice(pos, len)));
+            sb.Append(Encoding.UTF8.GetString(d.Slice(pos, len)));
             pos += len;
             if (sb.Length > 255) break;
         }
