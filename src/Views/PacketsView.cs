@@ -57,6 +57,7 @@ public partial class PacketsView
         InitializeComponent();
         PacketList.ItemsSource = _capture.Packets;
         InitFilter();
+        SetFilter(AppSettings.Current.LastDisplayFilter);
         AutoScrollBox.IsChecked = AppSettings.Current.AutoScroll;
 
         _capture.PropertyChanged += OnCaptureChanged;
@@ -142,9 +143,9 @@ public partial class PacketsView
             bool byProgram = filter.StartsWith("program", StringComparison.OrdinalIgnoreCase)
                           || filter.StartsWith("process", StringComparison.OrdinalIgnoreCase);
             EmptyHint.Text = byProgram
-                ? $"Inget av de {_capture.Packets.Count:N0} paketen är kopplat till det programmet. Antingen har det inte använt nätet under fångsten, "
+                ? $"Inget av de {_capture.Packets.Count.ToString("N0", SvFilter)} paketen är kopplat till det programmet. Antingen har det inte använt nätet under fångsten, "
                   + "eller så var anslutningarna så korta att Windows hann stänga dem innan de kunde kopplas (till exempel DNS-uppslag som Windows-tjänsten gör åt andra program). Sidan Program visar vilka program som syns."
-                : $"Filtret döljer alla {_capture.Packets.Count:N0} paket. Kontrollera stavningen, eller rensa filtret med Esc.";
+                : $"Filtret döljer alla {_capture.Packets.Count.ToString("N0", SvFilter)} paket. Kontrollera stavningen, eller rensa filtret med Esc.";
             return;
         }
 
@@ -574,7 +575,7 @@ public partial class PacketsView
             menu.Items.Add(new MenuItem { Header = "SPARADE", IsEnabled = false, FontSize = 11 });
             foreach (var f in settings.SavedFilters)
             {
-                var item = new MenuItem { Header = f, FontFamily = (FontFamily)FindResource("MonoFont") };
+                var item = new MenuItem { Header = f.Replace("_", "__"), FontFamily = (FontFamily)FindResource("MonoFont") };
                 item.Click += (_, _) => SetFilter(f);
                 menu.Items.Add(item);
             }
@@ -586,7 +587,7 @@ public partial class PacketsView
         {
             var item = new MenuItem
             {
-                Header = expr,
+                Header = expr.Replace("_", "__"),
                 InputGestureText = help,
                 FontFamily = (FontFamily)FindResource("MonoFont"),
             };
@@ -674,7 +675,7 @@ public partial class PacketsView
     {
         var n = FieldTree.SelectedItem as FieldNode;
         bool ok = n?.FilterExpr is not null;
-        FieldFilter.Header = ok ? $"Filtrera på detta:  {n!.FilterExpr}"
+        FieldFilter.Header = ok ? $"Filtrera på detta:  {n!.FilterExpr.Replace("_", "__")}"
                                 : "Filtrera på detta (går inte för det här fältet)";
         FieldFilter.IsEnabled = FieldAnd.IsEnabled = FieldOr.IsEnabled = FieldExclude.IsEnabled = ok;
         FieldCopy.IsEnabled = n is not null;
