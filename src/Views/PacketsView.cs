@@ -492,7 +492,8 @@ public partial class PacketsView
         // left of the caret.
         _suggestStart = wordStart;
         SuggestList.ItemsSource = matches;
-        SuggestList.SelectedIndex = 0;
+        // Nothing is preselected, so Enter applies the text as typed ("dns" stays "dns") until Down picks a suggestion.
+        SuggestList.SelectedIndex = -1;
         SuggestPopup.IsOpen = true;
     }
 
