@@ -732,7 +732,7 @@ public partial class PacketsView
 
         // Att välja ett äldre paket medan fångsten pågår stänger av följandet av nya paket.
         if (PacketList.SelectedItem is not null && _capture.IsCapturing
-            && PacketList.SelectedIndex < _capture.Packets.Count - 1)
+            && PacketList.SelectedIndex < PacketList.Items.Count - 1)
             AutoScrollBox.IsChecked = false;
     }
 
