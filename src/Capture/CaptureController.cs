@@ -258,16 +258,7 @@ public sealed class CaptureController : ObservableObject
         // ms before the first shows 0 rather than -0.002.
         if (number == 1) _firstTimestamp = raw.TimestampUtc;
 
-        var record = new PacketRecord
-        {
-            Number = number,
-            TimestampUtc = raw.TimestampUtc,
-            RelativeTime = Math.Max(0, (raw.TimestampUtc - _firstTimestamp).TotalSeconds),
-            LinkType = raw.LinkType,
-            Data = raw.Data,
-            OriginalLength = raw.OriginalLength
-        };
-        QuickDecoder.Decode(record);
+        var record = PacketRecord.Decode(raw, number, _firstTimestamp);
 
         var comment = raw.Comment;
         // A comment written by SaveFile restores the program. Without one the live process map is

@@ -162,4 +162,20 @@ public sealed class PacketRecord
 
     /// <summary>Whether the packet carries any of the given protocol flags.</summary>
     public bool Has(ProtoFlags f) => (Protocols & f) != 0;
+
+    /// <summary>A captured packet as a list row: numbered, timed from <paramref name="firstTimestamp"/>, its columns decoded.</summary>
+    public static PacketRecord Decode(NetLens.Capture.RawPacket raw, int number, DateTime firstTimestamp)
+    {
+        var record = new PacketRecord
+        {
+            Number = number,
+            TimestampUtc = raw.TimestampUtc,
+            RelativeTime = Math.Max(0, (raw.TimestampUtc - firstTimestamp).TotalSeconds),
+            LinkType = raw.LinkType,
+            Data = raw.Data,
+            OriginalLength = raw.OriginalLength
+        };
+        QuickDecoder.Decode(record);
+        return record;
+    }
 }

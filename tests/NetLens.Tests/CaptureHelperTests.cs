@@ -66,12 +66,7 @@ public class CaptureHelperTests
         {
             Assert.True(packets.TryTake(out var raw, Wait), "packet missing: " + string.Join(" | ", errors));
             // As CaptureController.OnPacket builds and decodes its record.
-            var record = new PacketRecord
-            {
-                Number = 1, TimestampUtc = raw.TimestampUtc, RelativeTime = 0,
-                LinkType = raw.LinkType, Data = raw.Data, OriginalLength = raw.OriginalLength
-            };
-            QuickDecoder.Decode(record);
+            var record = PacketRecord.Decode(raw, 1, raw.TimestampUtc);
             Assert.Equal(("UDP", from.Port, to.Port), (record.Protocol, record.SrcPort, record.DstPort));
             var payload = PayloadLocator.Locate(record)!.Value;
             Assert.Equal(text, Encoding.UTF8.GetString(record.Data, payload.Offset, payload.Length));

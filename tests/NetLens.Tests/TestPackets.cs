@@ -15,17 +15,7 @@ internal static class TestPackets
         foreach (var raw in raws)
         {
             if (list.Count == 0) first = raw.TimestampUtc;
-            var record = new PacketRecord
-            {
-                Number = list.Count + 1,
-                TimestampUtc = raw.TimestampUtc,
-                RelativeTime = Math.Max(0, (raw.TimestampUtc - first).TotalSeconds),
-                LinkType = raw.LinkType,
-                Data = raw.Data,
-                OriginalLength = raw.OriginalLength
-            };
-            QuickDecoder.Decode(record);
-            list.Add(record);
+            list.Add(PacketRecord.Decode(raw, list.Count + 1, first));
         }
         return list;
     }
