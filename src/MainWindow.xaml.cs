@@ -48,8 +48,9 @@ public partial class MainWindow : Window
 
         // The capture raises these on the UI thread.
         var capture = CaptureController.Instance;
-        Title = AppInfo.Name + " – " + capture.SourceText;
-        capture.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CaptureController.SourceText)) Title = AppInfo.Name + " – " + capture.SourceText; };
+        void ShowSource() => Title = AppInfo.Name + " – " + capture.SourceText;
+        ShowSource();
+        capture.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(CaptureController.SourceText)) ShowSource(); };
         capture.ErrorOccurred += message => MessageBox.Show(this, message, AppInfo.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
         Page warnings = _pages.Find(p => p.Name == "Warnings")!;
         capture.Analysis.WarningsChanged += () => warnings.Badge = capture.Analysis.Warnings.Count;
