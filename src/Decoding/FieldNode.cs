@@ -25,7 +25,7 @@ public sealed class FieldNode : ObservableObject
     /// Offset 14 with Length 20 shows as "byte 14–33" in RangeText.
     /// </summary>
     public int Offset { get; }
-    public int Length { get; }
+    public int Length { get; internal set; }
     public string Explanation { get; }
 
     /// <summary>A protocol-layer row (ETH, IPv4, TCP…) — drives the "layer" treatment.</summary>

@@ -404,6 +404,8 @@ public static class FullDecoder
                 // 8 bytes and 1 means 16. The fragment header has no length field and is always 8
                 // bytes.
                 int hlen = next == 44 ? 8 : (U8(pos + 1) + 1) * 8;
+                // The layer reaches to the end of its extension headers, so their bytes find their rows.
+                l.Length = pos + hlen - off;
                 var h = l.Add("Tilläggshuvud: " + next switch { 0 => "Hop-by-hop", 43 => "Routing", 60 => "Destinationstillval", _ => "Fragment" }, $"{hlen} byte", pos, hlen, "");
                 h.Add("Nästa huvud", $"{ProtoName(U8(pos))} ({U8(pos)})", pos, 1, "");
                 if (next == 44)
