@@ -111,7 +111,7 @@ public sealed class DeviceRegistry(SharedNames names)
                 sender.Bytes += p.OriginalLength;
                 sender.LastSeen = time;
                 // A packet from the internet carries the router's MAC, so only LAN addresses are the sender's own.
-                if (p.SrcIp is { } ip) { if (IsLan(ip)) AddIp(sender, ip); else if (!ip.Equals(IPAddress.Any) && !ip.Equals(IPAddress.IPv6Any)) sender.Routes = true; }
+                if (p.SrcIp is { } ip) { if (IsLan(ip)) AddIp(sender, ip); else if (!IsUnspecified(ip)) sender.Routes = true; }
                 if (p.ArpSenderIp is { } arpIp) AddIp(sender, arpIp);
                 if (p.SsdpServer is { Length: > 0 } server) sender.SsdpServer = server;
             }
@@ -160,6 +160,9 @@ public sealed class DeviceRegistry(SharedNames names)
     /// <summary>The locally administered bit: a private (random) MAC address, which has no vendor.</summary>
     private static bool IsRandomMac(string mac) => (Convert.ToByte(mac[..2], 16) & 0x02) != 0;
 
+    /// <summary>0.0.0.0 or "::": a device that has no address yet (DHCP, IPv6 duplicate address detection).</summary>
+    private static bool IsUnspecified(IPAddress ip) => ip.Equals(IPAddress.Any) || ip.Equals(IPAddress.IPv6Any);
+
     private Device Get(string mac, DateTime time)
     {
         if (!_devices.TryGetValue(mac, out var device))
@@ -169,7 +172,7 @@ public sealed class DeviceRegistry(SharedNames names)
 
     private void AddIp(Device device, IPAddress ip)
     {
-        if (ip.Equals(IPAddress.Any) || ip.Equals(IPAddress.IPv6Any)) return;
+        if (IsUnspecified(ip)) return;
         // An address given to another device now leaves the one that had it.
         if (_byIp.TryGetValue(ip, out var before) && before != device) before.Ips.Remove(ip);
         _byIp[ip] = device;

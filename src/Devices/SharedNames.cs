@@ -25,7 +25,7 @@ public sealed class SharedNames
 
     public SharedNames()
     {
-        _names = Load();
+        _names = LoadOrNull() ?? [];
         try
         {
             var dir = Path.GetDirectoryName(FilePath)!;
@@ -72,7 +72,7 @@ public sealed class SharedNames
 
     private void Reload()
     {
-        // While another program is still writing the file, Load fails and keeps nothing; that
+        // While another program is still writing the file, LoadOrNull fails and keeps nothing; that
         // program's next write event reloads again.
         var names = LoadOrNull();
         if (names is null) return;
@@ -94,8 +94,6 @@ public sealed class SharedNames
         }
         catch { return null; }
     }
-
-    private static Dictionary<string, string> Load() => LoadOrNull() ?? [];
 
     /// <summary>"AA-BB-CC-DD-EE-FF" and "aa:bb:cc:dd:ee:ff" are the same device.</summary>
     private static string Key(string mac) => mac.Replace('-', ':').ToLowerInvariant();

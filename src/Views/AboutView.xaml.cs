@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -83,7 +82,7 @@ public partial class AboutView : UserControl
 
     private void Link_RequestNavigate(object sender, RequestNavigateEventArgs e)
     {
-        try { Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true }); } catch { }
+        Native.Open(e.Uri.AbsoluteUri);
         // The event is marked handled even if the browser fails to start.
         e.Handled = true;
     }
