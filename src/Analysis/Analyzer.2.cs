@@ -247,12 +247,12 @@ public sealed class Analyzer
         if (p.Has(ProtoFlags.Tcp) && (p.TcpFlags & 0x12) == 0x02 && p.SrcIp is { } syn && p.DstIp is { } synTo)
         {
             if (!_syns.TryGetValue(syn, out var q)) _syns[syn] = q = (new Queue<DateTime>(), new HashSet<(IPAddress, int)>());
+            while (q.Q.Count > 0 && (time - q.Q.Peek()).TotalSeconds > 10) q.Q.Dequeue();
+            // The target set is only emptied when the 10-second window has run empty before this
+            // SYN or it passes 300, so it can hold targets older than the window.
+            if (q.Q.Count == 0) q.To.Clear();
             q.Q.Enqueue(time);
             q.To.Add((synTo, p.DstPort));
-            while (q.Q.Count > 0 && (time - q.Q.Peek()).TotalSeconds > 10) q.Q.Dequeue();
-            // The target set is only emptied when the 10-second window is empty or it passes 300,
-            // so it can hold targets older than the window.
-            if (q.Q.Count == 0) q.To.Clear();
             if (q.To.Count > 300) q.To.Clear();
             // Needs both 40 SYNs in the last 10 seconds and 40 distinct address/port pairs, so
             // repeated connects to one service do not trigger it.

@@ -36,8 +36,8 @@ public static class HttpMessages
         var (client, clientTimes) = Join(chunks, fromClient: true);
         var (server, serverTimes) = Join(chunks, fromClient: false);
 
-        var fromClient = ParseDirection(client, clientTimes, true);
-        var fromServer = ParseDirection(server, serverTimes, false);
+        var fromClient = ParseDirection(client, clientTimes, true, []);
+        var fromServer = ParseDirection(server, serverTimes, false, fromClient);
 
         // Varva förfrågningar och svar, så att varje svar hamnar direkt efter förfrågan med samma ordningsnummer.
         var interleaved = new List<HttpMessage>();
@@ -69,7 +69,9 @@ public static class HttpMessages
         return (ms.ToArray(), times);
     }
 
-    private static List<HttpMessage> ParseDirection(byte[] d, List<(int, DateTime)> times, bool fromClient)
+    /// <summary>requests are the client's messages when d is the server's side: the answer to a HEAD
+    /// request (paired by position, as in ParseHttp1) has no body whatever its headers say.</summary>
+    private static List<HttpMessage> ParseDirection(byte[] d, List<(int, DateTime)> times, bool fromClient, List<HttpMessage> requests)
     {
         var messages = new List<HttpMessage>();
         var pos = 0;
@@ -99,8 +101,9 @@ public static class HttpMessages
             var body = headerEnd + 4;
             byte[] payload;
             int next;
-            // Först det som alltid regnas som klart – svarskoder som aldrig får ha någon kropp, och en förfrågan med metoden HEAD.
-            if (start.StartsWith("HEAD ") || start.StartsWith("HTTP/1.1 204") || start.StartsWith("HTTP/1.1 304") || start.StartsWith("HTTP/1.1 1"))
+            // Först det som alltid regnas som klart – svarskoder som aldrig får ha någon kropp, och en förfrågan med metoden HEAD och svaret på den.
+            var answersHead = messages.Count < requests.Count && requests[messages.Count].StartLine.StartsWith("HEAD ");
+            if (start.StartsWith("HEAD ") || answersHead || start.StartsWith("HTTP/1.1 204") || start.StartsWith("HTTP/1.1 304") || start.StartsWith("HTTP/1.1 1"))
             {
                 payload = Array.Empty<byte>();
                 next = body;

@@ -479,14 +479,14 @@ public sealed class CaptureController : ObservableObject
 
     /// <summary>What a captured packet says about which program sent it, stored as the packet's comment.</summary>
     private static string? CommentFor(PacketRecord p) => p.ProcessName is null ? null
-        : $"NetLens: program={p.ProcessName}; titel={p.ProcessTitle}; pid={p.ProcessId}";
+        : $"NetLens: program={p.ProcessName}; pid={p.ProcessId}; titel={p.ProcessTitle}";
 
     private static void ApplyComment(PacketRecord rec, string comment)
     {
         if (!comment.StartsWith("NetLens:", StringComparison.Ordinal)) return;
-        // This skips the 8 characters of "NetLens:". For example, "NetLens: program=app; titel=;
-        // pid=42" gives program app, no title and pid 42.
-        foreach (var part in comment[8..].Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+        // This skips the 8 characters of "NetLens:". For example, "NetLens: program=app; pid=42;
+        // titel=" gives program app, pid 42 and no title. The title comes last and keeps any ';'.
+        foreach (var part in comment[8..].Split(';', 3, StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
         {
             var eq = part.IndexOf('=');
             // Parts without '=' or with an empty key are skipped. Unknown keys and a pid that is

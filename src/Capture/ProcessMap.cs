@@ -113,7 +113,7 @@ public sealed class ProcessMap : IDisposable
     }
 
     /// <summary>
-    /// Each PID is described once and then served from the cache.
+    /// Each PID is described once and then served from the cache until Refresh finds it without ports.
     /// </summary>
     private ProcessInfo Info(int pid) => _byPid.GetOrAdd(pid, Describe);
 
@@ -143,6 +143,8 @@ public sealed class ProcessMap : IDisposable
         ReadTable(map, false, AF_INET);
         ReadTable(map, false, AF_INET6);
         lock (_lock) _ports = map;
+        // A PID that owns no port any more may be given to another program, so it is described anew.
+        foreach (var pid in _byPid.Keys.Except(map.Values)) _byPid.TryRemove(pid, out _);
     }
 
     /// <summary>Läser en av IP Helpers tabeller. Radens struktur skiljer sig per familj och typ.</summary>

@@ -253,7 +253,7 @@ public static class FullDecoder
             // read as 0x02000000 and are re-read as 2.
             var family = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(off));
             if (family > 0xFFFF) family = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(off));
-            Layer("Loopback", family == 2 ? "IPv4" : "IPv6", off, 4,
+            Layer("Loopback", family == 2 ? "IPv4" : family is 24 or 28 or 30 ? "IPv6" : $"Adressfamilj {family}", off, 4,
                     "Trafik som aldrig lämnar datorn – program som pratar med varandra via 127.0.0.1 eller ::1.")
                 .Add("Adressfamilj", family.ToString(), off, 4, "2 = IPv4, 24/28/30 = IPv6.");
             // 24, 28 and 30 are the values different systems use for IPv6. Any other family is not
@@ -307,6 +307,7 @@ public static class FullDecoder
             // Header length is the low nibble counted in 4-byte words: 0x45 gives 5 × 4 = 20
             // bytes.
             int hlen = (U8(off) & 0x0F) * 4;
+            if (hlen < 20) throw new TruncatedException("IPv4-huvudets längd är ogiltig", off);
             // Checked again with the real length, because options make the header longer than the
             // 20 bytes checked above.
             Need(off, hlen, "IPv4-huvudet");
@@ -1009,7 +1010,7 @@ public static class FullDecoder
                 // The server_name extension (type 0) holds a 2-byte list length, a 1-byte name
                 // type and a 2-byte name length at pos+7, so the name starts at pos+9. Only the
                 // first entry is shown, and the search stops there.
-                if (type == 0 && len >= 5 && Has(pos + 9, U16(pos + 7)))
+                if (type == 0 && len >= 5 && Has(pos + 7, 2) && Has(pos + 9, U16(pos + 7)))
                 {
                     int nlen = U16(pos + 7);
                     parent.Add("Servernamn (SNI)", Encoding.ASCII.GetString(Span(pos + 9, nlen)), pos + 9, nlen,

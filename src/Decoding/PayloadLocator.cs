@@ -40,9 +40,11 @@ public static class PayloadLocator
                 case 108: // OpenBSD loopback
                     ip = 4;
                     break;
-                default:
+                case 12: case 14: case 101: case 228: case 229: // raw IP
                     ip = 0;
                     break;
+                default:
+                    return null;
             }
             if (d.Length <= ip) return null;
 
@@ -51,6 +53,7 @@ public static class PayloadLocator
             if ((d[ip] >> 4) == 4)  // IPv4
             {
                 int ihl = (d[ip] & 0x0F) * 4;
+                if (ihl < 20) return null;
                 int totalLen = BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(ip + 2));
                 // Cuts off Ethernet padding: a 40-byte IPv4 packet in a 60-byte frame gives a
                 // capEnd of 54.

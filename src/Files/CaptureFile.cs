@@ -230,6 +230,8 @@ public static class CaptureFile
                 case BlockObsoletePacket:
                 case BlockEnhancedPacket:
                 {
+                    // A block too short for the 20-byte packet header is skipped.
+                    if (end - body < 20) { break; }
                     int ifIdx = type == BlockEnhancedPacket ? (int)U32(body) : U16(body);
                     ulong ts = ((ulong)U32(body + 4) << 32) | U32(body + 8);
                     uint capLen = U32(body + 12), origLen = U32(body + 16);

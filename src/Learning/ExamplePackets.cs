@@ -40,7 +40,7 @@ public static class ExamplePackets
                 var tcp = new TcpConversation(b, PcMac, RouterMac, Pc, Web, 52144, 80, 439041101u, 2130711092u);
                 tcp.Handshake();
                 tcp.ClientSends(Encoding.ASCII.GetBytes("GET /index.html HTTP/1.1\r\nHost: exempel.se\r\nUser-Agent: Mozilla/5.0 (Windows NT 10.0)\r\nAccept: text/html\r\nConnection: close\r\n\r\n"));
-                tcp.ServerSends(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: 87\r\nConnection: close\r\n\r\n<html><head><title>Exempel</title></head><body><h1>Hej från exempelservern</h1></body></html>"));
+                tcp.ServerSends(Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: 94\r\nConnection: close\r\n\r\n<html><head><title>Exempel</title></head><body><h1>Hej från exempelservern</h1></body></html>"));
                 tcp.Close();
                 break;
             }

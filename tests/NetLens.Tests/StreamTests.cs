@@ -24,6 +24,21 @@ public class StreamTests
             c => Assert.True(c.FromClient && Encoding.ASCII.GetString(c.Data).StartsWith("GET /index.html HTTP/1.1")),
             c => Assert.True(!c.FromClient && Encoding.ASCII.GetString(c.Data).StartsWith("HTTP/1.1 200 OK")));
         Assert.Equal(http, packets.Where(DisplayFilter.Compile(stream.Filter)));
+        Assert.Equal("<html><head><title>Exempel</title></head><body><h1>Hej från exempelservern</h1></body></html>",
+            HttpMessages.ParseHttp1(stream.Chunks)[1].Body);
+    }
+
+    [Fact]
+    public void TheAnswerToAHeadRequestHasNoBodyAndTheNextAnswerKeepsItsOwn()
+    {
+        StreamChunk Chunk(bool fromClient, string text) => new(fromClient, Encoding.ASCII.GetBytes(text), 0, DateTime.UnixEpoch);
+
+        var messages = HttpMessages.ParseHttp1([
+            Chunk(true, "HEAD /a HTTP/1.1\r\nHost: x\r\n\r\nGET /a HTTP/1.1\r\nHost: x\r\n\r\n"),
+            Chunk(false, "HTTP/1.1 200 OK\r\nContent-Length: 3\r\n\r\nHTTP/1.1 200 OK\r\nContent-Length: 3\r\n\r\nhej")]);
+
+        Assert.Equal(["HEAD /a HTTP/1.1", "HTTP/1.1 200 OK", "GET /a HTTP/1.1", "HTTP/1.1 200 OK"], messages.Select(m => m.StartLine));
+        Assert.Equal(["", "hej"], messages.Where(m => !m.FromClient).Select(m => m.Body));
     }
 
     [Fact]

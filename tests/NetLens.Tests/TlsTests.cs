@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using NetLens.Analysis;
 using NetLens.Analysis.Tls;
 using NetLens.Files;
@@ -38,6 +39,19 @@ public class TlsTests
     public void WithoutTheKeysTheStatusIsNoKeys()
     {
         Assert.Equal(TlsStatus.NoKeys, TlsDecryptor.Decrypt(Captured("tls13.pcap"), new KeyLog()).Status);
+    }
+
+    [Fact]
+    public void AServerHelloSplitOverTwoRecordsGivesNoHandshake()
+    {
+        var stream = Captured("tls13.pcap");
+        int i = stream.Chunks.FindIndex(c => !c.FromClient);
+        byte[] d = stream.Chunks[i].Data;
+        int rest = BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(3)) - 45;
+        // The first 45 bytes of the Server Hello in one record, the rest in the next.
+        stream.Chunks[i] = stream.Chunks[i] with { Data = [22, 3, 3, 0, 45, .. d[5..50], 22, 3, 3, (byte)(rest >> 8), (byte)rest, .. d[50..]] };
+
+        Assert.Equal(TlsStatus.NoHandshake, TlsDecryptor.Decrypt(stream, new KeyLog()).Status);
     }
 
     [Fact]
