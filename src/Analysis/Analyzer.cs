@@ -323,12 +323,10 @@ public sealed class Analyzer
             _firstEver = _known.Count == 0;
         }
         if (!_known.Add(mac)) return;
-        var dev = p.SourceDisplay;
-        var time = p.TimestampUtc;
         if (!_firstEver)
-            Warn("ny-enhet:" + mac, WarningLevel.Info, "Ny enhet i nätet: " + dev,
+            Warn("ny-enhet:" + mac, WarningLevel.Info, "Ny enhet i nätet: " + p.SourceDisplay,
                 "MAC-adressen " + mac + " har inte setts i någon tidigare fångst. Det är oftast en gäst, en ny pryl eller en mobil som bytt privat MAC-adress – men känner du inte igen enheten kan det vara värt att ta reda på vad den är. Ge den gärna ett namn på sidan Enheter.",
-                "eth.addr == " + mac, time);
+                "eth.addr == " + mac, p.TimestampUtc);
         SaveKnownSoon();
     }
 

@@ -1,7 +1,4 @@
-using System.Collections.Concurrent;
 using System.Net;
-using NetLens.Capture;
-using NetLens.Decoding;
 
 namespace NetLens.Analysis;
 
