@@ -52,26 +52,26 @@ public static class FullDecoder
         {
             switch (p.LinkType)
             {
-                case 1:
+                case QuickDecoder.LinkEthernet:
                     r.Ethernet(0);
                     break;
-                case 0:
-                case 108:
+                case QuickDecoder.LinkNull:
+                case QuickDecoder.LinkLoop:
                     r.Loopback(0);
                     break;
-                case 12:
-                case 14:
-                case 101:
+                case QuickDecoder.LinkRawAlt:
+                case QuickDecoder.LinkRawAlt2:
+                case QuickDecoder.LinkRaw:
                     // Raw IP has no link header, so the high nibble of the first byte picks the
                     // decoder. An empty packet goes to IPv4, which fails its length check and
                     // becomes the truncation node.
                     if (r.Has(0, 1) && (r.U8(0) >> 4) == 6) r.IPv6(0, r.Length);
                     else r.IPv4(0, r.Length);
                     break;
-                case 228:
+                case QuickDecoder.LinkIPv4:
                     r.IPv4(0, r.Length);
                     break;
-                case 229:
+                case QuickDecoder.LinkIPv6:
                     r.IPv6(0, r.Length);
                     break;
                 default:
@@ -206,19 +206,19 @@ public static class FullDecoder
             // hdr runs from the frame start to just past the type field: 14 bytes with no tags, 18
             // with one VLAN tag, 22 with two.
             int hdr = typePos + 2 - off;
-            var dst0 = U8(off) == 255 && U8(off + 1) == 255 && U8(off + 2) == 255;
-            var l = Layer("Ethernet II", Mac(off + 6) + " → " + (dst0 ? "Alla (broadcast)" : Mac(off)), off, hdr,
+            var broadcast = U8(off) == 255 && U8(off + 1) == 255 && U8(off + 2) == 255;
+            var l = Layer("Ethernet II", Mac(off + 6) + " → " + (broadcast ? "Alla (broadcast)" : Mac(off)), off, hdr,
                 "Länklagret: hur paketet tar sig till nästa enhet i samma nät (dator, router, switch). Adresserna är MAC-adresser, inte IP-adresser.");
             // The lowest bit of the first address byte marks group addresses, so 01:00:5e:… is
             // shown as multicast.
-            l.Add("Mål", Mac(off) + (dst0 ? " (alla)" : (U8(off) & 1) != 0 ? " (multicast)" : ""), off, 6,
+            l.Add("Mål", Mac(off) + (broadcast ? " (alla)" : (U8(off) & 1) != 0 ? " (multicast)" : ""), off, 6,
                 "MAC-adressen som paketet ska till. ff:ff:ff:ff:ff:ff betyder alla enheter i nätet (broadcast). Börjar den med 01: är det multicast – en grupp enheter.")
                 .F("eth.dst == " + Mac(off));
             // Bit 0x02 of the first byte marks a locally administered address.
-            var src0 = (U8(off + 6) & 2) != 0;
+            var localAdmin = (U8(off + 6) & 2) != 0;
             var src = Mac(off + 6);
-            l.Add("Källa", src + (src0 ? " (lokal/slumpad adress)" : ""), off + 6, 6,
-                    src0 ? "Nätverkskortet som skickade paketet. Adressen är lokalt satt – mobiler och datorer använder ofta en slumpad MAC-adress per Wi-Fi-nät för integritetens skull."
+            l.Add("Källa", src + (localAdmin ? " (lokal/slumpad adress)" : ""), off + 6, 6,
+                    localAdmin ? "Nätverkskortet som skickade paketet. Adressen är lokalt satt – mobiler och datorer använder ofta en slumpad MAC-adress per Wi-Fi-nät för integritetens skull."
                         : "Nätverkskortet som skickade paketet. De tre första byten är tillverkarkoden (OUI).")
                 .F("eth.src == " + src);
             // Each tag is 4 bytes: the tag type, then a 16-bit control word whose top 3 bits are
@@ -559,16 +559,16 @@ public static class FullDecoder
             // start line, then DNS on port 53. Anything else becomes one data node named from the
             // ports. A TLS first byte (20–23) is never an ASCII letter, so the first two checks
             // cannot both match.
-            int doff2 = off + doff;
+            int payloadStart = off + doff;
             if (payload == 0) return;
-            if (TryTls(doff2, end)) return;
-            if (TryHttp(doff2, end)) return;
+            if (TryTls(payloadStart, end)) return;
+            if (TryHttp(payloadStart, end)) return;
             if (sport == 53 || dport == 53)
             {
                 // DNS över TCP har extra tvåbytes längd först
-                if (Has(doff2, 2)) { Dns(doff2 + 2, end, "DNS", doff2); return; }
+                if (Has(payloadStart, 2)) { Dns(payloadStart + 2, end, "DNS", payloadStart); return; }
             }
-            Data(doff2, end, "Data som TCP-anslutningen bär. Krypterad trafik går inte att läsa.", AppName(sport, dport));
+            Data(payloadStart, end, "Data som TCP-anslutningen bär. Krypterad trafik går inte att läsa.", AppName(sport, dport));
         }
 
         private void TcpOptions(FieldNode parent, int off, int end)
@@ -668,13 +668,13 @@ public static class FullDecoder
             Need(off, 12, name + "-huvudet");
             // Over TCP the layer starts at the 2-byte length prefix so that it covers it.
             // Compression pointers stay relative to off, the DNS header.
-            int ptr = prefixOff >= 0 ? prefixOff : off;
+            int start = prefixOff >= 0 ? prefixOff : off;
             ushort flags = U16(off + 2);
             int qd = U16(off + 4), an = U16(off + 6), ns = U16(off + 8), ar = U16(off + 10);
             bool response = (flags & 0x8000) != 0;
             int rcode = flags & 0xF;
 
-            var l = Layer(name, response ? $"Svar, {an} svar" : "Fråga", ptr, end - ptr,
+            var l = Layer(name, response ? $"Svar, {an} svar" : "Fråga", start, end - start,
                 name switch
                 {
                     "mDNS" => "Multicast DNS: enheter i det lokala nätet frågar efter och annonserar namn och tjänster utan någon DNS-server (Apple Bonjour, Chromecast, skrivare).",
@@ -703,12 +703,12 @@ public static class FullDecoder
             for (int i = 0; i < Math.Min(qd, 50) && pos < end; i++)
             {
                 int qStart = pos;
-                var name2 = DnsName(off, ref pos, end);
+                var qname = DnsName(off, ref pos, end);
                 ushort qtype = U16(pos), qclass = U16(pos + 2);
                 pos += 4;
-                var q = l.Add("Fråga", name2 + " (" + TypeName(qtype) + ")", qStart, pos - qStart, "");
-                q.Add("Namn", name2, qStart, pos - 4 - qStart, "").F("dns.namn == " + Quote(name2));
-                q.F("dns.namn == " + Quote(name2));
+                var q = l.Add("Fråga", qname + " (" + TypeName(qtype) + ")", qStart, pos - qStart, "");
+                q.Add("Namn", qname, qStart, pos - 4 - qStart, "").F("dns.namn == " + Quote(qname));
+                q.F("dns.namn == " + Quote(qname));
                 q.Add("Typ", $"{TypeName(qtype)} ({qtype})", pos - 4, 2, TypeHelp(qtype));
                 q.Add("Klass", (qclass & 0x7FFF) == 1 ? "IN (internet)" : qclass.ToString(), pos - 2, 2,
                     name == "mDNS" && (qclass & 0x8000) != 0 ? "Översta biten betyder att svaret gärna får skickas direkt till frågaren (unicast)." : "");

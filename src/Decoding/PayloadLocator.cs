@@ -24,7 +24,7 @@ public static class PayloadLocator
             int ip;
             switch (p.LinkType)
             {
-                case 1:  // ethernet
+                case QuickDecoder.LinkEthernet:  // ethernet
                 {
                     if (d.Length < 14) return null;
                     int o = 12;
@@ -36,11 +36,11 @@ public static class PayloadLocator
                     ip = o;
                     break;
                 }
-                case 0:   // BSD loopback
-                case 108: // OpenBSD loopback
+                case QuickDecoder.LinkNull:   // BSD loopback
+                case QuickDecoder.LinkLoop: // OpenBSD loopback
                     ip = 4;
                     break;
-                case 12: case 14: case 101: case 228: case 229: // raw IP
+                case QuickDecoder.LinkRawAlt: case QuickDecoder.LinkRawAlt2: case QuickDecoder.LinkRaw: case QuickDecoder.LinkIPv4: case QuickDecoder.LinkIPv6: // raw IP
                     ip = 0;
                     break;
                 default:

@@ -376,11 +376,11 @@ public static class QuickDecoder
         p.DnsId = BinaryPrimitives.ReadUInt16BigEndian(d);
         p.DnsIsResponse = response;
         p.DnsRcode = rcode;
-        string name2 = "", qtype = "";
+        string qname = "", qtype = "";
         int pos = 12;
         if (qd > 0)
         {
-            name2 = ReadName(d, ref pos);
+            qname = ReadName(d, ref pos);
             // QTYPE directly follows the name. The 4 skipped bytes are QTYPE and QCLASS.
             if (d.Length >= pos + 2) qtype = TypeName(BinaryPrimitives.ReadUInt16BigEndian(d.Slice(pos)));
             pos += 4;
@@ -390,11 +390,11 @@ public static class QuickDecoder
         // from all three sections are collected.
         int total = an + BinaryPrimitives.ReadUInt16BigEndian(d.Slice(8)) + BinaryPrimitives.ReadUInt16BigEndian(d.Slice(10));
         if (response && total > 0)
-            p.DnsAnswers = ReadAddresses(d, pos, total, name == "DNS" ? name2 : null);
+            p.DnsAnswers = ReadAddresses(d, pos, total, name == "DNS" ? qname : null);
         // "<rot>" is ReadName's marker for an empty name and is not stored.
-        if (name2.Length > 0 && name2 != "<rot>") p.DnsName = name2;
+        if (qname.Length > 0 && qname != "<rot>") p.DnsName = qname;
         if (qtype.Length > 0) p.DnsQType = qtype;
-        string what = (qtype + " " + name2).Trim();
+        string what = (qtype + " " + qname).Trim();
         if (!response) { p.Info = what.Length > 0 ? "Fråga " + what : "Fråga"; return; }
         if (rcode == 3) { p.Info = "Svar " + what + " – namnet finns inte"; return; }
         if (rcode != 0) { p.Info = $"Svar {what} – fel (kod {rcode})"; return; }
@@ -431,7 +431,7 @@ public static class QuickDecoder
     {
         var sb = new StringBuilder();
         int pos = off, jumps = 0;
-        bool small = false;
+        bool jumped = false;
         while (pos < d.Length)
         {
             int len = d[pos];
@@ -444,8 +444,8 @@ public static class QuickDecoder
                 int to = ((len & 0x3F) << 8) | d[pos + 1];
                 // Only the first jump decides where the caller continues; later jumps must not
                 // move it.
-                if (!small) off = pos + 2;
-                small = true;
+                if (!jumped) off = pos + 2;
+                jumped = true;
                 pos = to; continue;
             }
             pos++;
@@ -455,7 +455,7 @@ public static class QuickDecoder
             pos += len;
             if (sb.Length > 255) break;
         }
-        if (!small) off = pos;
+        if (!jumped) off = pos;
         return sb.Length > 0 ? sb.ToString() : "<rot>";
     }
 
