@@ -282,9 +282,9 @@ public static class HttpMessages
                     // that many bytes at the end are padding. Example: len 10, pad 3 gives 1
                     // length byte, 6 data bytes and 3 pad bytes. If the padding is too large,
                     // nothing is written.
-                    var padded = (flags & 0x8) != 0 && len > 0 ? payload[0] : 0;
+                    var padLength = (flags & 0x8) != 0 && len > 0 ? payload[0] : 0;
                     var skip = (flags & 0x8) != 0 ? 1 : 0;
-                    if (len - skip - padded > 0) ms.Write(payload.Slice(skip, len - padded - skip));
+                    if (len - skip - padLength > 0) ms.Write(payload.Slice(skip, len - padLength - skip));
                 }
                 if (type <= 1 || type == 3 || type == 7)
                     sb.AppendLine($"{name,-14} ström {stream,-4} {len,7} byte" + ((flags & 0x1) != 0 && (type == 0 || type == 1) ? "  (slut på strömmen)" : ""));

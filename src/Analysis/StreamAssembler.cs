@@ -118,11 +118,11 @@ public static class StreamAssembler
         while (ci < client.Count || si < server.Count)
         {
             bool fromClient = si == server.Count || ci < client.Count && client[ci].P.Number < server[si].P.Number;
-            var (missing, data, packetOf) = fromClient ? client[ci++] : server[si++];
+            var (missing, data, from) = fromClient ? client[ci++] : server[si++];
             if (total + data.Length > MaxBytes) { s.Truncated = true; break; }
             // A hole is a chunk of its own with no data, so the next data starts a new chunk.
-            if (missing > 0) s.Chunks.Add(new StreamChunk(fromClient, [], missing, packetOf.TimestampUtc));
-            Add(s, fromClient, data, packetOf.TimestampUtc, ref total);
+            if (missing > 0) s.Chunks.Add(new StreamChunk(fromClient, [], missing, from.TimestampUtc));
+            Add(s, fromClient, data, from.TimestampUtc, ref total);
         }
         return s;
     }

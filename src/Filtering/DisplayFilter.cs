@@ -236,9 +236,9 @@ public static class DisplayFilter
         catch (FilterException e) { return e; }
     }
 
-    private enum T { Word, String, Op, LParen, RParen, LBrace, RBrace, Comma, End }
+    private enum TokenKind { Word, String, Op, LParen, RParen, LBrace, RBrace, Comma, End }
 
-    private readonly record struct Token(T Type, string Text, int Pos);
+    private readonly record struct Token(TokenKind Type, string Text, int Pos);
 
     private static class Lexer
     {
@@ -254,11 +254,11 @@ public static class DisplayFilter
                 int start = i;
                 switch (c)
                 {
-                    case '(': tokens.Add(new Token(T.LParen, "(", i++)); break;
-                    case ')': tokens.Add(new Token(T.RParen, ")", i++)); break;
-                    case '{': tokens.Add(new Token(T.LBrace, "{", i++)); break;
-                    case '}': tokens.Add(new Token(T.RBrace, "}", i++)); break;
-                    case ',': tokens.Add(new Token(T.Comma, ",", i++)); break;
+                    case '(': tokens.Add(new Token(TokenKind.LParen, "(", i++)); break;
+                    case ')': tokens.Add(new Token(TokenKind.RParen, ")", i++)); break;
+                    case '{': tokens.Add(new Token(TokenKind.LBrace, "{", i++)); break;
+                    case '}': tokens.Add(new Token(TokenKind.RBrace, "}", i++)); break;
+                    case ',': tokens.Add(new Token(TokenKind.Comma, ",", i++)); break;
 
                     case '"':
                     case '\'':
@@ -275,7 +275,7 @@ public static class DisplayFilter
                         }
                         if (i >= s.Length) throw new FilterException("Citattecknet avslutas aldrig.", start);
                         i++;
-                        tokens.Add(new Token(T.String, sb.ToString(), start));
+                        tokens.Add(new Token(TokenKind.String, sb.ToString(), start));
                         break;
                     }
 
@@ -289,7 +289,7 @@ public static class DisplayFilter
                             // error below.
                             if (two is "==" or "!=" or "<=" or ">=" or "&&" or "||")
                             {
-                                tokens.Add(new Token(T.Op, two, i));
+                                tokens.Add(new Token(TokenKind.Op, two, i));
                                 i += 2;
                                 continue;
                             }
@@ -298,13 +298,13 @@ public static class DisplayFilter
                         {
                             // A single '=' is read as "==". A single '!' stays "!" and is used as
                             // not, so "!dns" lexes as "!" followed by the word dns.
-                            tokens.Add(new Token(T.Op, c == '=' ? "==" : c.ToString(), i++));
+                            tokens.Add(new Token(TokenKind.Op, c == '=' ? "==" : c.ToString(), i++));
                             continue;
                         }
                         if (IsWordChar(c))
                         {
                             while (i < s.Length && IsWordChar(s[i])) i++;
-                            tokens.Add(new Token(T.Word, s.Substring(start, i - start), start));
+                            tokens.Add(new Token(TokenKind.Word, s.Substring(start, i - start), start));
                             continue;
                         }
                         throw new FilterException($"Tecknet '{c}' förstås inte.", i);
@@ -313,7 +313,7 @@ public static class DisplayFilter
             }
             // The End token is always last, at the text length, so Peek never runs past the list
             // and errors at the end point just after the last character.
-            tokens.Add(new Token(T.End, "", s.Length));
+            tokens.Add(new Token(TokenKind.End, "", s.Length));
             return tokens;
         }
 
@@ -339,12 +339,12 @@ public static class DisplayFilter
         /// Only Word and Op tokens can be keywords. A quoted "och" is always a plain value.
         /// </summary>
         private static bool Is(Token t, params string[] words) =>
-            t.Type is T.Word or T.Op &&
+            t.Type is TokenKind.Word or TokenKind.Op &&
             words.Any(w => string.Equals(t.Text, w, System.StringComparison.OrdinalIgnoreCase));
 
         public void ExpectEnd()
         {
-            if (Peek.Type != T.End)
+            if (Peek.Type != TokenKind.End)
                 throw new FilterException($"Oväntat '{Peek.Text}'. Saknas och/eller mellan villkoren?", Peek.Pos);
         }
 
@@ -395,18 +395,18 @@ public static class DisplayFilter
         private Func<PacketRecord, bool> ParsePrimary()
         {
             var t = Peek;
-            if (t.Type == T.LParen)
+            if (t.Type == TokenKind.LParen)
             {
                 Next();
                 var inner = ParseExpression();
-                if (Peek.Type != T.RParen)
+                if (Peek.Type != TokenKind.RParen)
                     throw new FilterException("Saknar avslutande parentes ).", Peek.Pos);
                 Next();
                 return inner;
             }
-            if (t.Type == T.End)
+            if (t.Type == TokenKind.End)
                 throw new FilterException("Filtret tar slut för tidigt.", t.Pos);
-            if (t.Type != T.Word)
+            if (t.Type != TokenKind.Word)
                 throw new FilterException($"Väntade ett fält eller protokoll, inte '{t.Text}'.", t.Pos);
             return ParseComparison();
         }
@@ -433,7 +433,7 @@ public static class DisplayFilter
             // `is` binds tighter than &&, so the or-list is one pattern on op.Text. Symbolic
             // operators pass through unchanged, and word operators map to the same set, with
             // "matches" becoming "~".
-            string relation = op.Type == T.Op && op.Text is "==" or "!=" or ">" or "<" or ">=" or "<=" or "~"
+            string relation = op.Type == TokenKind.Op && op.Text is "==" or "!=" or ">" or "<" or ">=" or "<=" or "~"
                 ? op.Text
                 : op.Type switch
                 {
@@ -468,14 +468,14 @@ public static class DisplayFilter
             // ==, so each one is checked against the field's kind when the filter is compiled.
             if (relation == "in")
             {
-                if (Peek.Type != T.LBrace)
+                if (Peek.Type != TokenKind.LBrace)
                     throw new FilterException("Efter 'i' ska värdena stå inom { }, t.ex. tcp.port i {80 443}.", Peek.Pos);
                 Next();
                 var tests = new List<Func<object, bool>>();
-                while (Peek.Type != T.RBrace)
+                while (Peek.Type != TokenKind.RBrace)
                 {
-                    if (Peek.Type == T.Comma) { Next(); continue; }
-                    if (Peek.Type == T.End) throw new FilterException("Saknar avslutande }.", Peek.Pos);
+                    if (Peek.Type == TokenKind.Comma) { Next(); continue; }
+                    if (Peek.Type == TokenKind.End) throw new FilterException("Saknar avslutande }.", Peek.Pos);
                     tests.Add(ValueTest(field, "==", Next()));
                 }
                 Next();
@@ -488,7 +488,7 @@ public static class DisplayFilter
 
             // Numbers, addresses and ja/nej arrive as Word tokens, and quoted text as String
             // tokens.
-            if (Peek.Type is not (T.Word or T.String))
+            if (Peek.Type is not (TokenKind.Word or TokenKind.String))
                 throw new FilterException($"Väntade ett värde efter '{op.Text}'.", Peek.Pos);
             var value = Next();
 
@@ -502,8 +502,8 @@ public static class DisplayFilter
             }
 
             var test = ValueTest(field, relation, value);
-            var gt = field.Get;
-            return p => gt(p).Any(v => v != null && test(v));
+            var getter = field.Get;
+            return p => getter(p).Any(v => v != null && test(v));
         }
 
         private static Func<object, bool> ValueTest(FieldDef field, string op, Token value)
