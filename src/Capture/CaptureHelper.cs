@@ -43,7 +43,7 @@ public static class CaptureHelper
         _ = Task.Run(async () =>
         {
             // The other end of the pipe going away is the signal to stop.
-            try { var b = new byte[1]; while (true) { if (await pipe.ReadAsync(b).ConfigureAwait(false) == 0 || b[0] == 255) break; } }
+            try { var b = new byte[1]; while (true) { if (await pipe.ReadAsync(b).ConfigureAwait(false) == 0 || b[0] == PipeProtocol.Stop) break; } }
             catch { }
             stop.Cancel();
         });
@@ -72,7 +72,7 @@ public static class CaptureHelper
 
             // Message types are 1 packet, 2 error, 3 statistics and 4 started; the started message
             // carries the link type.
-            writer.Write((byte)4); // started
+            writer.Write(PipeProtocol.Started); // started
             writer.Write((int)device.LinkType);
             writer.Flush();
 
@@ -87,7 +87,7 @@ public static class CaptureHelper
                 if (status == GetPacketStatus.PacketRead)
                 {
                     var raw = capture.GetPacket();
-                    writer.Write((byte)1); // packet
+                    writer.Write(PipeProtocol.Packet); // packet
                     var t = raw.Timeval;
                     // This converts seconds and microseconds since 1970 to ticks: 1 s and 500 000
                     // µs give 10 000 000 + 5 000 000 ticks after the epoch.
@@ -100,7 +100,7 @@ public static class CaptureHelper
                     writer.Write(raw.Data);
                     pendingRecords = true;
                 }
-                else if ((int)status == -1) // GetPacketStatus.ERROR
+                else if (status == GetPacketStatus.Error)
                 {
                     // The loop ends after this error, and the helper still exits with 0.
                     SendError(writer, "Fångsten avbröts av drivrutinen. Kortet kan ha kopplats från.");
@@ -119,7 +119,7 @@ public static class CaptureHelper
                         var stats = device.Statistics;
                         if (stats is not null)
                         {
-                            writer.Write((byte)3); // statistics
+                            writer.Write(PipeProtocol.Stats); // statistics
                             writer.Write((long)stats.ReceivedPackets);
                             writer.Write((long)stats.DroppedPackets);
                             writer.Write((long)stats.InterfaceDroppedPackets);
@@ -153,7 +153,7 @@ public static class CaptureHelper
     private static void SendError(BinaryWriter w, string message)
     {
         // This is best effort: if the pipe is gone, the message is lost.
-        try { w.Write((byte)2); w.Write(message); w.Flush(); }
+        try { w.Write(PipeProtocol.Error); w.Write(message); w.Flush(); }
         catch { }
     }
 }

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using NetLens.Capture;
+using NetLens.Decoding;
 
 namespace NetLens.Files;
 
@@ -99,7 +100,7 @@ public static class CaptureFile
         using var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16);
         using var w = new BinaryWriter(fs);
         // An empty list still gets a valid header with link type 1.
-        int linkType = packets.Count > 0 ? packets[0].LinkType : 1;
+        int linkType = packets.Count > 0 ? packets[0].LinkType : QuickDecoder.LinkEthernet;
         w.Write(PcapMagicMicro);
         w.Write((ushort)2); w.Write((ushort)4);
         w.Write(0); w.Write(0);
@@ -175,8 +176,8 @@ public static class CaptureFile
         var ifaces = new List<(int LinkType, double TicksPerTick)>();
         bool le = true;
 
-        uint U32(int ip) => le ? BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(ip)) : BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan(ip));
-        ushort U16(int ip) => le ? BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(ip)) : BinaryPrimitives.ReadUInt16BigEndian(b.AsSpan(ip));
+        uint U32(int o) => le ? BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(o)) : BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan(o));
+        ushort U16(int o) => le ? BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(o)) : BinaryPrimitives.ReadUInt16BigEndian(b.AsSpan(o));
 
         int off = 0;
         while (off + 12 <= b.Length)
@@ -241,7 +242,7 @@ public static class CaptureFile
                     if (capLen > (uint)(end - pos)) { break; }
                     // An unknown interface index falls back to link type 1 with microsecond
                     // timestamps.
-                    var iface = ifIdx < ifaces.Count ? ifaces[ifIdx] : (LinkType: 1, TicksPerTick: 10.0);
+                    var iface = ifIdx < ifaces.Count ? ifaces[ifIdx] : (LinkType: QuickDecoder.LinkEthernet, TicksPerTick: 10.0);
                     long ticks = DateTime.UnixEpoch.Ticks + (long)(ts * iface.TicksPerTick);
                     string? comment = null;
                     // Paketets opt_comment läses in som kommentar.
@@ -267,7 +268,7 @@ public static class CaptureFile
                     // timestamp and take the first interface's link type.
                     int capLen = Math.Min((int)Math.Min(origLen, int.MaxValue), end - pos);
                     if (capLen < 0) break;
-                    int linkType = ifaces.Count > 0 ? ifaces[0].LinkType : 1;
+                    int linkType = ifaces.Count > 0 ? ifaces[0].LinkType : QuickDecoder.LinkEthernet;
                     result.Add(new RawPacket(DateTime.UnixEpoch, linkType, b.AsSpan(pos, capLen).ToArray(), (int)Math.Min(origLen, int.MaxValue)));
                     break;
                 }
