@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using NetLens.Capture;
+using NetLens.Decoding;
 
 namespace NetLens.Learning;
 
@@ -330,7 +331,7 @@ public static class ExamplePackets
             {
                 Array.Resize(ref frame, 60);
             }
-            Packets.Add(new RawPacket(_time, 1, frame, frame.Length, null));
+            Packets.Add(new RawPacket(_time, QuickDecoder.LinkEthernet, frame, frame.Length, null));
             // The 0.3 ms step keeps every frame's timestamp strictly later than the one before,
             // even without a Wait.
             _time = _time.AddMilliseconds(0.3);
@@ -459,56 +460,56 @@ public static class ExamplePackets
 
     private sealed class TcpConversation(Builder builder, byte[] cMac, byte[] sMac, IPAddress c, IPAddress s, int cPort, int sPort, uint cSeq, uint sSeq)
     {
-        private uint _c = cSeq;
-        private uint _s = sSeq;
+        private uint _clientSeq = cSeq;
+        private uint _serverSeq = sSeq;
 
         public void Handshake()
         {
             // SYN, SYN+ACK, ACK
-            builder.Tcp(cMac, sMac, c, s, cPort, sPort, _c, 0, 2, [], true, 128);
+            builder.Tcp(cMac, sMac, c, s, cPort, sPort, _clientSeq, 0, 2, [], true, 128);
             builder.Wait(24);
-            // The SYN+ACK acknowledges _c + 1 before either counter moves. Each SYN uses one
+            // The SYN+ACK acknowledges _clientSeq + 1 before either counter moves. Each SYN uses one
             // sequence number, so both sides advance only afterwards.
-            builder.Tcp(sMac, cMac, s, c, sPort, cPort, _s, _c + 1, 18, [], true, 56);
-            _c++;
-            _s++;
+            builder.Tcp(sMac, cMac, s, c, sPort, cPort, _serverSeq, _clientSeq + 1, 18, [], true, 56);
+            _clientSeq++;
+            _serverSeq++;
             builder.Wait(1);
-            builder.Tcp(cMac, sMac, c, s, cPort, sPort, _c, _s, 16, [], false, 128);
+            builder.Tcp(cMac, sMac, c, s, cPort, sPort, _clientSeq, _serverSeq, 16, [], false, 128);
         }
 
         public void ClientSends(byte[] data)
         {
             builder.Wait(1);
-            builder.Tcp(cMac, sMac, c, s, cPort, sPort, _c, _s, 24, data, false, 128);
+            builder.Tcp(cMac, sMac, c, s, cPort, sPort, _clientSeq, _serverSeq, 24, data, false, 128);
             // Sequence numbers grow by the payload length and wrap as uint, just as TCP sequence
             // numbers do.
-            _c += (uint)data.Length;
+            _clientSeq += (uint)data.Length;
             builder.Wait(22);
-            builder.Tcp(sMac, cMac, s, c, sPort, cPort, _s, _c, 16, [], false, 56);
+            builder.Tcp(sMac, cMac, s, c, sPort, cPort, _serverSeq, _clientSeq, 16, [], false, 56);
         }
 
         public void ServerSends(byte[] data)
         {
             builder.Wait(3);
-            builder.Tcp(sMac, cMac, s, c, sPort, cPort, _s, _c, 24, data, false, 56);
-            _s += (uint)data.Length;
+            builder.Tcp(sMac, cMac, s, c, sPort, cPort, _serverSeq, _clientSeq, 24, data, false, 56);
+            _serverSeq += (uint)data.Length;
             builder.Wait(1);
-            builder.Tcp(cMac, sMac, c, s, cPort, sPort, _c, _s, 16, [], false, 128);
+            builder.Tcp(cMac, sMac, c, s, cPort, sPort, _clientSeq, _serverSeq, 16, [], false, 128);
         }
 
         public void Close()
         {
             // Server FIN, client FIN, final ACK
             builder.Wait(2);
-            builder.Tcp(sMac, cMac, s, c, sPort, cPort, _s, _c, 17, [], false, 56);
-            // Each FIN uses one sequence number, so the last ACK acknowledges _c after its
+            builder.Tcp(sMac, cMac, s, c, sPort, cPort, _serverSeq, _clientSeq, 17, [], false, 56);
+            // Each FIN uses one sequence number, so the last ACK acknowledges _clientSeq after its
             // increment.
-            _s++;
+            _serverSeq++;
             builder.Wait(1);
-            builder.Tcp(cMac, sMac, c, s, cPort, sPort, _c, _s, 17, [], false, 128);
-            _c++;
+            builder.Tcp(cMac, sMac, c, s, cPort, sPort, _clientSeq, _serverSeq, 17, [], false, 128);
+            _clientSeq++;
             builder.Wait(22);
-            builder.Tcp(sMac, cMac, s, c, sPort, cPort, _s, _c, 16, [], false, 56);
+            builder.Tcp(sMac, cMac, s, c, sPort, cPort, _serverSeq, _clientSeq, 16, [], false, 56);
         }
     }
 }

@@ -86,9 +86,9 @@ public partial class PacketsView
 
     private void UpdateToolbar()
     {
-        bool idle = _capture.IsCapturing;
-        StartStopText.Text = idle ? "Stoppa" : "Starta fångst";
-        StartStopIcon.Text = idle ? "\uE71A" : "\uE768";   // kvadrat och play
+        bool capturing = _capture.IsCapturing;
+        StartStopText.Text = capturing ? "Stoppa" : "Starta fångst";
+        StartStopIcon.Text = capturing ? "\uE71A" : "\uE768";   // kvadrat och play
         // Disabled only while stopping; Starting still allows a click.
         StartStopButton.IsEnabled = !(_capture.State == CaptureState.Stopping);
         OpenButton.IsEnabled = _capture.IsIdle;

@@ -101,8 +101,7 @@ public partial class SettingsView : UserControl
 		try
 		{
 			BrowserLauncher.Start(b, "https://ralrodex.se/");
-			var win = Window.GetWindow(this);
-			MessageBox.Show(win,
+			MessageBox.Show(Window.GetWindow(this),
 				$"{b.Name} startades i ett eget fönster som sparar nycklarna.\n\nStarta en fångst i NetLens, surfa i det fönstret och använd sedan Följ ström på HTTPS-trafiken.",
 				AppInfo.Name, MessageBoxButton.OK, MessageBoxImage.Information);
 		}

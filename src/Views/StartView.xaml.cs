@@ -42,9 +42,9 @@ public partial class StartView : UserControl
 
 	private void ShowInterfaces(string? select)
 	{
-		var all = ShowAllBox.IsChecked == true;
+		var showAll = ShowAllBox.IsChecked == true;
 		// The card to select stays listed even when it is virtual and virtual cards are hidden.
-		var shown = _all.Where(i => all || !i.IsVirtual || i.DeviceName == select).ToList();
+		var shown = _all.Where(i => showAll || !i.IsVirtual || i.DeviceName == select).ToList();
 		Interfaces.ItemsSource = shown;
 		// Falls back to the first card; with none shown the selection is null and Start stays
 		// disabled.
