@@ -35,7 +35,7 @@ public sealed class FieldNode : ObservableObject
     public string? FilterExpr { get; set; }
 
     /// <summary>Sets the display-filter expression and returns this node for chaining.</summary>
-    public FieldNode F(string expr)
+    public FieldNode WithFilter(string expr)
     {
         FilterExpr = expr;
         return this;

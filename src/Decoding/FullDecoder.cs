@@ -36,16 +36,16 @@ public static class FullDecoder
         if (p.ProcessName != null)
             top.Add("Program", $"{p.ProcessTitle ?? p.ProcessName} ({p.ProcessName}, PID {p.ProcessId})", 0, 0,
                 "Programmet på den här datorn som skickade eller tog emot paketet. Kopplingen görs via Windows lista över öppna anslutningar och portar.")
-                .F("program == " + Quote(p.ProcessName));
+                .WithFilter("program == " + Quote(p.ProcessName));
         // A name row is added only when the display text differs from the plain address.
         if (p.SourceDisplay != p.Source)
             top.Add("Från", p.SourceDisplay, 0, 0,
                 "Namnet på avsändaren – en enhet i nätet eller en webbplats som datorn slagit upp med DNS.")
-                .F("enhet == " + Quote(p.SourceDisplay));
+                .WithFilter("enhet == " + Quote(p.SourceDisplay));
         if (p.DestinationDisplay != p.Destination)
             top.Add("Till", p.DestinationDisplay, 0, 0,
                 "Namnet på mottagaren – en enhet i nätet eller en webbplats som datorn slagit upp med DNS.")
-                .F("enhet == " + Quote(p.DestinationDisplay));
+                .WithFilter("enhet == " + Quote(p.DestinationDisplay));
         layers.Add(top);
 
         try
@@ -213,14 +213,14 @@ public static class FullDecoder
             // shown as multicast.
             l.Add("Mål", Mac(off) + (broadcast ? " (alla)" : (U8(off) & 1) != 0 ? " (multicast)" : ""), off, 6,
                 "MAC-adressen som paketet ska till. ff:ff:ff:ff:ff:ff betyder alla enheter i nätet (broadcast). Börjar den med 01: är det multicast – en grupp enheter.")
-                .F("eth.dst == " + Mac(off));
+                .WithFilter("eth.dst == " + Mac(off));
             // Bit 0x02 of the first byte marks a locally administered address.
             var localAdmin = (U8(off + 6) & 2) != 0;
             var src = Mac(off + 6);
             l.Add("Källa", src + (localAdmin ? " (lokal/slumpad adress)" : ""), off + 6, 6,
                     localAdmin ? "Nätverkskortet som skickade paketet. Adressen är lokalt satt – mobiler och datorer använder ofta en slumpad MAC-adress per Wi-Fi-nät för integritetens skull."
                         : "Nätverkskortet som skickade paketet. De tre första byten är tillverkarkoden (OUI).")
-                .F("eth.src == " + src);
+                .WithFilter("eth.src == " + src);
             // Each tag is 4 bytes: the tag type, then a 16-bit control word whose top 3 bits are
             // the priority and low 12 bits the VLAN id. 0xA064 gives priority 5 and VLAN 100.
             for (int p = off + 12; p < typePos; p += 4)
@@ -339,13 +339,13 @@ public static class FullDecoder
             byte ttl = U8(off + 8);
             l.Add("TTL (livslängd)", ttl.ToString(), off + 8, 1,
                     "Minskar med 1 i varje router. Når den 0 kastas paketet. Startvärdet avslöjar ofta systemet: 64 = Linux/Android/macOS/iOS, 128 = Windows, 255 = nätutrustning.")
-                .F($"ttl == {ttl}");
+                .WithFilter($"ttl == {ttl}");
             l.Add("Protokoll", $"{ProtoName(proto)} ({proto})", off + 9, 1,
                 "Vad som kommer efter IP-huvudet: 6 = TCP, 17 = UDP, 1 = ICMP.");
             l.Add("Kontrollsumma", Hex(U16(off + 10), 4), off + 10, 2,
                 "Kontroll av själva IP-huvudet. Windows låter ofta nätverkskortet räkna ut den, så den kan se fel ut i egna utgående paket.");
-            l.Add("Källa", src, off + 12, 4, "IP-adressen som skickade paketet.").F("ip.src == " + src);
-            l.Add("Mål", dst, off + 16, 4, Ip4Hint(dst)).F("ip.dst == " + dst);
+            l.Add("Källa", src, off + 12, 4, "IP-adressen som skickade paketet.").WithFilter("ip.src == " + src);
+            l.Add("Mål", dst, off + 16, 4, Ip4Hint(dst)).WithFilter("ip.dst == " + dst);
             if (hlen > 20) l.Add("Tillval (options)", $"{hlen - 20} byte", off + 20, hlen - 20, "");
             // A fragment with a nonzero offset has no transport header at its start. Its bytes are
             // shown raw and the method returns without adding a padding node.
@@ -391,8 +391,8 @@ public static class FullDecoder
             l.Add("Innehållets längd", $"{plen} byte", off + 4, 2, "");
             l.Add("Nästa huvud", $"{ProtoName(next)} ({next})", off + 6, 1, "");
             l.Add("Hopgräns", U8(off + 7).ToString(), off + 7, 1, "Samma som TTL i IPv4: minskar i varje router.");
-            l.Add("Källa", src, off + 8, 16, "").F("ip.src == " + src);
-            l.Add("Mål", dst, off + 24, 16, dst.StartsWith("ff") ? "Multicastadress: en grupp mottagare i nätet." : "IP-adressen paketet ska till.").F("ip.dst == " + dst);
+            l.Add("Källa", src, off + 8, 16, "").WithFilter("ip.src == " + src);
+            l.Add("Mål", dst, off + 24, 16, dst.StartsWith("ff") ? "Multicastadress: en grupp mottagare i nätet." : "IP-adressen paketet ska till.").WithFilter("ip.dst == " + dst);
 
             // Walks at most 8 extension headers, and only while the current one is hop-by-hop,
             // routing, destination options or fragment and at least 8 bytes remain. Afterwards,
@@ -530,24 +530,24 @@ public static class FullDecoder
             var l = Layer("TCP", $"{sport} → {dport} [{string.Join(", ", fl)}], {payload} byte data", off, doff,
                 "Transmission Control Protocol: en pålitlig anslutning mellan två program. TCP numrerar all data, skickar om det som tappas och ser till att allt kommer fram i rätt ordning.");
             l.Add("Källport", PortText(sport), off, 2, "Porten hos avsändaren. Klienter använder oftast en slumpad hög port (49152–65535).")
-                .F($"tcp.port == {sport}");
+                .WithFilter($"tcp.port == {sport}");
             l.Add("Målport", PortText(dport), off + 2, 2, "Porten hos mottagaren. Servrar lyssnar på kända portar: 443 = HTTPS, 80 = HTTP, 22 = SSH.")
-                .F($"tcp.port == {dport}");
+                .WithFilter($"tcp.port == {dport}");
             l.Add("Sekvensnummer", U32(off + 4).ToString(), off + 4, 4, "Var i dataströmmen den här biten börjar. Startar på ett slumpat tal vid uppkopplingen.");
             l.Add("Kvittensnummer", U32(off + 8).ToString(), off + 8, 4, "Nästa byte som mottagaren väntar sig – ett kvitto på att allt före har kommit fram (gäller när ACK är satt).");
             l.Add("Huvudets längd", $"{doff} byte", off + 12, 1, "");
             var fnode = l.Add("Flaggor", Hex(flags, 3) + (fl.Count > 0 ? " (" + string.Join(", ", fl) + ")" : ""), off + 12, 2,
                 "Flaggorna styr anslutningen. En uppkoppling börjar med SYN → SYN, ACK → ACK (trevägshandskakningen) och avslutas med FIN.");
             fnode.Add("SYN – ny anslutning", Bit((flags & 2) != 0), off + 13, 1, "Första paketet i en uppkoppling.")
-                .F("tcp.flaggor.syn == " + Bit((flags & 2) != 0));
+                .WithFilter("tcp.flaggor.syn == " + Bit((flags & 2) != 0));
             fnode.Add("ACK – kvittens", Bit((flags & 16) != 0), off + 13, 1, "Kvittensnumret gäller.")
-                .F("tcp.flaggor.ack == " + Bit((flags & 16) != 0));
+                .WithFilter("tcp.flaggor.ack == " + Bit((flags & 16) != 0));
             fnode.Add("PSH – skicka vidare direkt", Bit((flags & 8) != 0), off + 13, 1, "");
             fnode.Add("FIN – avslutar", Bit((flags & 1) != 0), off + 13, 1, "Avsändaren har inget mer att skicka.")
-                .F("tcp.flaggor.fin == " + Bit((flags & 1) != 0));
+                .WithFilter("tcp.flaggor.fin == " + Bit((flags & 1) != 0));
             fnode.Add("RST – avbryter", Bit((flags & 4) != 0), off + 13, 1,
                     "Anslutningen bryts direkt, t.ex. för att ingen lyssnar på porten eller en brandvägg stoppar den.")
-                .F("tcp.flaggor.rst == " + Bit((flags & 4) != 0));
+                .WithFilter("tcp.flaggor.rst == " + Bit((flags & 4) != 0));
             fnode.Add("URG – brådskande", Bit((flags & 32) != 0), off + 13, 1, "");
             l.Add("Fönster", U16(off + 14).ToString(), off + 14, 2,
                 "Hur mycket data mottagaren orkar ta emot innan den måste kvittera. Med fönsterskalning (tillval) multipliceras värdet.");
@@ -629,8 +629,8 @@ public static class FullDecoder
             int pend = ulen >= 8 && off + ulen <= end ? off + ulen : end;
             var l = Layer("UDP", $"{sport} → {dport}, {pend - off - 8} byte data", off, 8,
                 "User Datagram Protocol: snabb överföring utan anslutning och utan omsändning. Används där fart är viktigare än att varje paket kommer fram – DNS, video, spel, röst.");
-            l.Add("Källport", PortText(sport), off, 2, "").F($"udp.port == {sport}");
-            l.Add("Målport", PortText(dport), off + 2, 2, "").F($"udp.port == {dport}");
+            l.Add("Källport", PortText(sport), off, 2, "").WithFilter($"udp.port == {sport}");
+            l.Add("Målport", PortText(dport), off + 2, 2, "").WithFilter($"udp.port == {dport}");
             l.Add("Längd", $"{ulen} byte", off + 4, 2, "UDP-huvudet (8 byte) plus data.");
             l.Add("Kontrollsumma", Hex(U16(off + 6), 4), off + 6, 2, "");
             int start = off + 8;
@@ -707,8 +707,8 @@ public static class FullDecoder
                 ushort qtype = U16(pos), qclass = U16(pos + 2);
                 pos += 4;
                 var q = l.Add("Fråga", qname + " (" + TypeName(qtype) + ")", qStart, pos - qStart, "");
-                q.Add("Namn", qname, qStart, pos - 4 - qStart, "").F("dns.namn == " + Quote(qname));
-                q.F("dns.namn == " + Quote(qname));
+                q.Add("Namn", qname, qStart, pos - 4 - qStart, "").WithFilter("dns.namn == " + Quote(qname));
+                q.WithFilter("dns.namn == " + Quote(qname));
                 q.Add("Typ", $"{TypeName(qtype)} ({qtype})", pos - 4, 2, TypeHelp(qtype));
                 q.Add("Klass", (qclass & 0x7FFF) == 1 ? "IN (internet)" : qclass.ToString(), pos - 2, 2,
                     name == "mDNS" && (qclass & 0x8000) != 0 ? "Översta biten betyder att svaret gärna får skickas direkt till frågaren (unicast)." : "");
@@ -1015,7 +1015,7 @@ public static class FullDecoder
                     int nlen = U16(pos + 7);
                     parent.Add("Servernamn (SNI)", Encoding.ASCII.GetString(Span(pos + 9, nlen)), pos + 9, nlen,
                             "Vilken webbplats som efterfrågas. Det skickas okrypterat (för det mesta), så den som ser trafiken kan se vilka sidor du besöker – men inte vad du gör där.")
-                        .F("tls.sni == " + Quote(Encoding.ASCII.GetString(Span(pos + 9, nlen))));
+                        .WithFilter("tls.sni == " + Quote(Encoding.ASCII.GetString(Span(pos + 9, nlen))));
                     parent.IsExpanded = true;
                     return;
                 }
@@ -1053,7 +1053,7 @@ public static class FullDecoder
                     var f = l.Add(name, raw[(colon + 1)..].Trim(), pos, rend - pos, HeaderHelp(name));
                     // The name is trimmed before comparing, so "Host :" still matches.
                     if (name.Trim().Equals("host", StringComparison.OrdinalIgnoreCase))
-                        f.F("http.vard == " + Quote(f.Value));
+                        f.WithFilter("http.vard == " + Quote(f.Value));
                 }
                 else
                     l.Add("Rad", raw, pos, rend - pos, "");
