@@ -32,23 +32,23 @@ public partial class ConversationsView : UserControl
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(2) };
 
     /// <summary>Konversationen som en rad i rutnätet.</summary>
-    public sealed record Row(Conversation C, string NameA, string NameB)
+    public sealed record Row(Conversation Conversation, string NameA, string NameB)
     {
-        public string Protocol => C.Protocol;
+        public string Protocol => Conversation.Protocol;
         /// <summary>
         /// A negative port means the flow has no ports, and it is shown as an empty cell.
         /// </summary>
-        public string PortA => C.PortA < 0 ? "" : C.PortA.ToString();
-        public string PortB => C.PortB < 0 ? "" : C.PortB.ToString();
-        public long Packets => C.Packets;
-        public long BytesAtoB => C.BytesAtoB;
-        public long BytesBtoA => C.BytesBtoA;
-        public long Bytes => C.Bytes;
-        public string AtoBText => Format.Bytes(C.BytesAtoB);
-        public string BtoAText => Format.Bytes(C.BytesBtoA);
-        public string TotalText => Format.Bytes(C.Bytes);
-        public double Seconds => C.Duration.TotalSeconds;
-        public string Program => C.Program ?? "";
+        public string PortA => Conversation.PortA < 0 ? "" : Conversation.PortA.ToString();
+        public string PortB => Conversation.PortB < 0 ? "" : Conversation.PortB.ToString();
+        public long Packets => Conversation.Packets;
+        public long BytesAtoB => Conversation.BytesAtoB;
+        public long BytesBtoA => Conversation.BytesBtoA;
+        public long Bytes => Conversation.Bytes;
+        public string AtoBText => Format.Bytes(Conversation.BytesAtoB);
+        public string BtoAText => Format.Bytes(Conversation.BytesBtoA);
+        public string TotalText => Format.Bytes(Conversation.Bytes);
+        public double Seconds => Conversation.Duration.TotalSeconds;
+        public string Program => Conversation.Program ?? "";
     }
 
     public ConversationsView()
@@ -82,7 +82,7 @@ public partial class ConversationsView : UserControl
             .Take(20000)
             .ToList();
 
-        GridState.Replace(ConvGrid, rows, r => r.C);
+        GridState.Replace(ConvGrid, rows, r => r.Conversation);
         // The counts are equal only when nothing was filtered out or cut by the cap. Otherwise the
         // text reads, for example, "1 200 av 5 000".
         CountText.Text = rows.Count == conversations.Count
@@ -119,7 +119,7 @@ public partial class ConversationsView : UserControl
     {
         if (ConvGrid.SelectedItem is not Row row) return;
         MainWindow.GoTo("Packets");
-        _capture.RequestFilter(row.C.Filter);
+        _capture.RequestFilter(row.Conversation.Filter);
     }
 
     private void Follow_Click(object sender, RoutedEventArgs e) => Follow();
@@ -129,8 +129,8 @@ public partial class ConversationsView : UserControl
     /// <summary>Öppnar strömmen i byte-vyn; flöden utan port hoppas över.</summary>
     private void Follow()
     {
-        if (ConvGrid.SelectedItem is not Row row || row.C.PortA < 0) return;
-        Conversation c = row.C;
+        if (ConvGrid.SelectedItem is not Row row || row.Conversation.PortA < 0) return;
+        Conversation c = row.Conversation;
         // Takes the first captured packet in either direction. Every protocol other than "TCP" is
         // looked up as UDP, and if no packet matches, nothing opens.
         var first = _capture.Packets.FirstOrDefault(p =>
@@ -150,6 +150,6 @@ public partial class ConversationsView : UserControl
             ["Protokoll", "Adress A", "Port A", "Adress B", "Port B", "Paket", "Byte A till B", "Byte B till A",
              "Byte totalt", "Början", "Sekunder", "Program"],
             all.Select(r => new object[] { r.Protocol, r.NameA, r.PortA, r.NameB, r.PortB, r.Packets, r.BytesAtoB, r.BytesBtoA,
-                r.Bytes, r.C.First.ToLocalTime(), r.Seconds, r.Program }));
+                r.Bytes, r.Conversation.First.ToLocalTime(), r.Seconds, r.Program }));
     }
 }

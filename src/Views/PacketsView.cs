@@ -23,7 +23,6 @@ namespace NetLens.Views;
 
 public partial class PacketsView
 {
-    private static readonly CultureInfo SvFilter = CultureInfo.GetCultureInfo("sv-SE");
     private static readonly CultureInfo Sv = CultureInfo.GetCultureInfo("sv-SE");
 
     // Exempel ordnas efter vad som är värt att titta på först – inte alfabetiskt.
@@ -143,9 +142,9 @@ public partial class PacketsView
             bool byProgram = filter.StartsWith("program", StringComparison.OrdinalIgnoreCase)
                           || filter.StartsWith("process", StringComparison.OrdinalIgnoreCase);
             EmptyHint.Text = byProgram
-                ? $"Inget av de {_capture.Packets.Count.ToString("N0", SvFilter)} paketen är kopplat till det programmet. Antingen har det inte använt nätet under fångsten, "
+                ? $"Inget av de {_capture.Packets.Count.ToString("N0", Sv)} paketen är kopplat till det programmet. Antingen har det inte använt nätet under fångsten, "
                   + "eller så var anslutningarna så korta att Windows hann stänga dem innan de kunde kopplas (till exempel DNS-uppslag som Windows-tjänsten gör åt andra program). Sidan Program visar vilka program som syns."
-                : $"Filtret döljer alla {_capture.Packets.Count.ToString("N0", SvFilter)} paket. Kontrollera stavningen, eller rensa filtret med Esc.";
+                : $"Filtret döljer alla {_capture.Packets.Count.ToString("N0", Sv)} paket. Kontrollera stavningen, eller rensa filtret med Esc.";
             return;
         }
 
@@ -355,8 +354,8 @@ public partial class PacketsView
         // PacketList is bound to the same collection whose default view holds the filter, so
         // Items.Count is the number left after filtering.
         int shown = filtered ? PacketList.Items.Count : all;
-        FilterCount.Text = filtered ? $"{shown.ToString("N0", SvFilter)} av {all.ToString("N0", SvFilter)}"
-                                    : $"{all.ToString("N0", SvFilter)} paket";
+        FilterCount.Text = filtered ? $"{shown.ToString("N0", Sv)} av {all.ToString("N0", Sv)}"
+                                    : $"{all.ToString("N0", Sv)} paket";
         UpdateEmpty();
     }
 

@@ -120,7 +120,7 @@ public partial class StatisticsView : UserControl
         {
             // Newest first and capped at 10,000 rows; export still writes every lookup in the log.
             var rows = dnslog.AsEnumerable().Reverse().Take(10000).Select(d => new DnsRow(d)).ToList();
-            GridState.Replace(DnsGrid, rows, r => r.L);
+            GridState.Replace(DnsGrid, rows, r => r.Lookup);
         }
     }
 
@@ -134,21 +134,21 @@ public partial class StatisticsView : UserControl
     }
 
     /// <summary>En DNS-rad för visning; .ToLocalTime i tiden, tomma programfält fylls i.</summary>
-    public sealed record DnsRow(DnsLookup L)
+    public sealed record DnsRow(DnsLookup Lookup)
     {
-        public DateTime Time => L.Time;
-        public string TimeText => L.Time.ToLocalTime().ToString("HH:mm:ss.fff", Sv);
-        public string Name => L.Name;
-        public string Type => L.Type;
-        public string Answer => L.Answer;
-        public double ResponseMs => L.ResponseMs ?? double.MaxValue; // Vid sortering hamnar de utan svar längst ned
+        public DateTime Time => Lookup.Time;
+        public string TimeText => Lookup.Time.ToLocalTime().ToString("HH:mm:ss.fff", Sv);
+        public string Name => Lookup.Name;
+        public string Type => Lookup.Type;
+        public string Answer => Lookup.Answer;
+        public double ResponseMs => Lookup.ResponseMs ?? double.MaxValue; // Vid sortering hamnar de utan svar längst ned
         /// <summary>
         /// One decimal below 10 ms: 7.46 shows as "7,5 ms" and 42.7 as "43 ms".
         /// </summary>
-        public string ResponseText => L.ResponseMs is { } r ? r.ToString(r < 10 ? "0.0" : "0", Sv) + " ms" : "–";
-        public string Program => L.Program ?? "";
-        public string Server => L.Server;
-        public bool Failed => L.Failed;
+        public string ResponseText => Lookup.ResponseMs is { } r ? r.ToString(r < 10 ? "0.0" : "0", Sv) + " ms" : "–";
+        public string Program => Lookup.Program ?? "";
+        public string Server => Lookup.Server;
+        public bool Failed => Lookup.Failed;
     }
 
     // Dubbelklick på en rad i DNS-listan växlar till Paket med ett filter på värdnamnet.

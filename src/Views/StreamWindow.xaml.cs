@@ -148,7 +148,7 @@ public partial class StreamWindow : Window
             ? _tls.Plain
             : _stream.Chunks;
 
-    /// <summary>Synnerligen TLS-lik? (innehållstyp 22–23 och version 3.x)</summary>
+    /// <summary>Ser det ut som TLS? (innehållstyp 22–23 och version 3.x)</summary>
     private bool LooksLikeTls()
     {
         if (!_stream.Tcp)
@@ -274,7 +274,7 @@ public partial class StreamWindow : Window
         {
             paragraph.Inlines.Add(new Run("Strömmen innehåller ingen data – bara uppkoppling och kvittenser.")
             {
-                Foreground = System.Windows.Media.Brushes.Gray
+                Foreground = Brushes.Gray
             });
         }
 
@@ -341,7 +341,7 @@ public partial class StreamWindow : Window
                 {
                     // The body string is encoded back to UTF-8 so that Printable replaces control
                     // chars the same way as in text mode.
-                    paragraph.Inlines.Add(new Run("\n" + Printable(System.Text.Encoding.UTF8.GetBytes(message.Body)) + "\n")
+                    paragraph.Inlines.Add(new Run("\n" + Printable(Encoding.UTF8.GetBytes(message.Body)) + "\n")
                     {
                         Foreground = color
                     });
@@ -372,7 +372,7 @@ public partial class StreamWindow : Window
     /// <summary>Startar Chrome eller Edge i ett eget fönster som sparar nycklarna.</summary>
     private void Launch_Click(object sender, RoutedEventArgs e)
     {
-        System.Collections.Generic.List<BrowserLauncher.Browser> browsers = BrowserLauncher.Find();
+        List<BrowserLauncher.Browser> browsers = BrowserLauncher.Find();
         if (browsers.Count == 0)
         {
             MessageBox.Show(this, "Varken Chrome eller Edge hittades på datorn.",
@@ -501,7 +501,7 @@ public partial class StreamWindow : Window
     /// </summary>
     private static Brush Frozen(Color c)
     {
-        var brush = new System.Windows.Media.SolidColorBrush(c);
+        var brush = new SolidColorBrush(c);
         brush.Freeze();
         return brush;
     }
