@@ -362,7 +362,3 @@ public sealed class Analyzer
     private readonly Dictionary<(IPAddress, int, IPAddress, int), (uint Hi, long Segments, long Retx)> _tcpFlows = new();
     private readonly HashSet<IPAddress> _seenDnsServers = new();
 }
-
-/// <summary>An HTTP request or response that one packet carried.</summary>
-public sealed record HttpMessage(bool FromClient, DateTime Time, string StartLine,
-                                 List<(string Name, string Value)> Headers, string? Body, string? BodyNote);

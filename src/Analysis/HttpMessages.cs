@@ -330,3 +330,7 @@ public static class HttpMessages
 
     private static string FormatSize(int bytes) => Format.Bytes(bytes);
 }
+
+/// <summary>An HTTP request or response that one packet carried.</summary>
+public sealed record HttpMessage(bool FromClient, DateTime Time, string StartLine,
+                                 List<(string Name, string Value)> Headers, string? Body, string? BodyNote);

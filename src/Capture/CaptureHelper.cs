@@ -72,7 +72,7 @@ public static class CaptureHelper
 
             // Message types are 1 packet, 2 error, 3 statistics and 4 started; the started message
             // carries the link type.
-            writer.Write(PipeProtocol.Started); // started
+            writer.Write(PipeProtocol.Started);
             writer.Write((int)device.LinkType);
             writer.Flush();
 
@@ -87,7 +87,7 @@ public static class CaptureHelper
                 if (status == GetPacketStatus.PacketRead)
                 {
                     var raw = capture.GetPacket();
-                    writer.Write(PipeProtocol.Packet); // packet
+                    writer.Write(PipeProtocol.Packet);
                     var t = raw.Timeval;
                     // This converts seconds and microseconds since 1970 to ticks: 1 s and 500 000
                     // µs give 10 000 000 + 5 000 000 ticks after the epoch.
@@ -119,7 +119,7 @@ public static class CaptureHelper
                         var stats = device.Statistics;
                         if (stats is not null)
                         {
-                            writer.Write(PipeProtocol.Stats); // statistics
+                            writer.Write(PipeProtocol.Stats);
                             writer.Write((long)stats.ReceivedPackets);
                             writer.Write((long)stats.DroppedPackets);
                             writer.Write((long)stats.InterfaceDroppedPackets);

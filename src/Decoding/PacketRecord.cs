@@ -17,7 +17,7 @@ public sealed class PacketRecord
     public required double RelativeTime { get; init; }
     /// <summary>
     /// The capture's link-layer type. PayloadLocator reads 1 as Ethernet, 0 and 108 as a 4-byte
-    /// loopback header, and any other value as IP starting at byte 0.
+    /// loopback header, 12, 14, 101, 228 and 229 as IP starting at byte 0, and no other value.
     /// </summary>
     public required int LinkType { get; init; }
 

@@ -24,7 +24,7 @@ public static class PayloadLocator
             int ip;
             switch (p.LinkType)
             {
-                case QuickDecoder.LinkEthernet:  // ethernet
+                case QuickDecoder.LinkEthernet:
                 {
                     if (d.Length < 14) return null;
                     int o = 12;

@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Brush = System.Windows.Media.Brush;
-using Color = System.Windows.Media.Color;
 using NetLens.Analysis;
 using NetLens.Capture;
 using NetLens.Infrastructure;
