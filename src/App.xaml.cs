@@ -8,7 +8,7 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         // The elevated capture helper (started by CaptureSession) runs without a window.
-        if (e.Args.Length > 0 && e.Args[0] == "--capture")
+        if (e.Args.Length > 0 && e.Args[0] == CaptureHelper.Argument)
         {
             Shutdown(CaptureHelper.Run(e.Args));
             return;

@@ -91,7 +91,7 @@ public static class CaptureHelper
                     var t = raw.Timeval;
                     // This converts seconds and microseconds since 1970 to ticks: 1 s and 500 000
                     // µs give 10 000 000 + 5 000 000 ticks after the epoch.
-                    writer.Write(DateTime.UnixEpoch.Ticks + (long)t.Seconds * TimeSpan.TicksPerSecond + (long)t.MicroSeconds * (TimeSpan.TicksPerMillisecond / 1000));
+                    writer.Write(DateTime.UnixEpoch.Ticks + (long)t.Seconds * TimeSpan.TicksPerSecond + (long)t.MicroSeconds * TimeSpan.TicksPerMicrosecond);
                     // The packet layout is original length, link type, captured length, then the
                     // captured bytes.
                     writer.Write(raw.PacketLength);

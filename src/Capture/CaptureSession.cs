@@ -72,7 +72,7 @@ public sealed class CaptureSession : IDisposable
         // line.
         var psi = new ProcessStartInfo(exe)
         {
-            Arguments = $"--capture {pipeName} \"{deviceName}\" {(promiscuous ? 1 : 0)} {PipeProtocol.EncodeFilter(filter)}"
+            Arguments = $"{CaptureHelper.Argument} {pipeName} \"{deviceName}\" {(promiscuous ? 1 : 0)} {PipeProtocol.EncodeFilter(filter)}"
         };
 
         if (IsElevated)

@@ -173,7 +173,7 @@ public static class CaptureFile
     private static List<RawPacket> ReadPcapNg(byte[] b)
     {
         var result = new List<RawPacket>();
-        var ifaces = new List<(int LinkType, double TicksPerTick)>();
+        var ifaces = new List<(int LinkType, double TicksPerUnit)>();
         bool le = true;
 
         uint U32(int o) => le ? BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(o)) : BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan(o));
@@ -207,7 +207,7 @@ public static class CaptureFile
                 case BlockInterface:
                 {
                     int lt = U16(body);
-                    double ticksPerTick = TimeSpan.TicksPerSecond / (double)1_000_000;
+                    double ticksPerUnit = TimeSpan.TicksPerSecond / (double)1_000_000;
                     int o = body + 8;
                     while (o + 4 <= end)
                     {
@@ -221,11 +221,11 @@ public static class CaptureFile
                             // units per second, or 10 ticks per unit, and res 9 gives 0.01 ticks
                             // per unit.
                             double unitsPerSec = (res & 0x80) != 0 ? Math.Pow(2, res & 0x7F) : Math.Pow(10, res);
-                            ticksPerTick = TimeSpan.TicksPerSecond / unitsPerSec;
+                            ticksPerUnit = TimeSpan.TicksPerSecond / unitsPerSec;
                         }
                         o += 4 + Pad4(optLen);
                     }
-                    ifaces.Add((lt, ticksPerTick));
+                    ifaces.Add((lt, ticksPerUnit));
                     break;
                 }
                 case BlockObsoletePacket:
@@ -242,8 +242,8 @@ public static class CaptureFile
                     if (capLen > (uint)(end - pos)) { break; }
                     // An unknown interface index falls back to link type 1 with microsecond
                     // timestamps.
-                    var iface = ifIdx < ifaces.Count ? ifaces[ifIdx] : (LinkType: QuickDecoder.LinkEthernet, TicksPerTick: 10.0);
-                    long ticks = DateTime.UnixEpoch.Ticks + (long)(ts * iface.TicksPerTick);
+                    var iface = ifIdx < ifaces.Count ? ifaces[ifIdx] : (LinkType: QuickDecoder.LinkEthernet, TicksPerUnit: 10.0);
+                    long ticks = DateTime.UnixEpoch.Ticks + (long)(ts * iface.TicksPerUnit);
                     string? comment = null;
                     // Paketets opt_comment läses in som kommentar.
                     int o = pos + Pad4((int)capLen);
@@ -279,7 +279,7 @@ public static class CaptureFile
     }
 
     private static ulong ToMicros(DateTime utc) =>
-        (ulong)Math.Max(0, (utc.ToUniversalTime().Ticks - DateTime.UnixEpoch.Ticks) / 10);
+        (ulong)Math.Max(0, (utc.ToUniversalTime().Ticks - DateTime.UnixEpoch.Ticks) / TimeSpan.TicksPerMicrosecond);
 
     /// <summary>
     /// Rounds up to a multiple of 4: 13 gives 16 and 16 stays 16.
