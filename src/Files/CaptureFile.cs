@@ -207,7 +207,7 @@ public static class CaptureFile
                 case BlockInterface:
                 {
                     int lt = U16(body);
-                    double ticksPerUnit = TimeSpan.TicksPerSecond / (double)1_000_000;
+                    double ticksPerUnit = TimeSpan.TicksPerMicrosecond;
                     int o = body + 8;
                     while (o + 4 <= end)
                     {
