@@ -242,7 +242,7 @@ public static class CaptureFile
                     if (capLen > (uint)(end - pos)) { break; }
                     // An unknown interface index falls back to link type 1 with microsecond
                     // timestamps.
-                    var iface = ifIdx < ifaces.Count ? ifaces[ifIdx] : (LinkType: QuickDecoder.LinkEthernet, TicksPerUnit: 10.0);
+                    var iface = ifIdx < ifaces.Count ? ifaces[ifIdx] : (LinkType: QuickDecoder.LinkEthernet, TicksPerUnit: TimeSpan.TicksPerMicrosecond);
                     long ticks = DateTime.UnixEpoch.Ticks + (long)(ts * iface.TicksPerUnit);
                     string? comment = null;
                     // Paketets opt_comment läses in som kommentar.
